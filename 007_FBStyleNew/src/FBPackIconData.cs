@@ -13,9 +13,6 @@ namespace FBStyleNew {
         /// </summary>
         public string StrokeData;
         public string FillData;
-        /// <summary>
-        /// Not defaulted, so every caller must supply a margin.
-        /// </summary>
         public Thickness Margin;
 
         //
@@ -46,17 +43,17 @@ namespace FBStyleNew {
         //
         // 摘要:
         //     Init FBPackIcon
-        public FBPackIconData(string FillData, string StrokeData, Thickness Margin, double StrokeWidth = 1d, double StrokeMiterLimit = 10d, PenLineCap StrokeLineCap = PenLineCap.Flat, double CanvasWidth = 16d, double CanvasHeight = 16d) {
+        public FBPackIconData(string geometryData = null, string geometryData2 = null, Thickness margin = default, double strokeThickness = 1d, double strokeMiterLimit = 10d, PenLineCap strokeLineCap = PenLineCap.Flat, double viewboxWidth = 16d, double viewboxHeight = 16d) {
             // A struct constructor must assign every field before returning, so dropping any of
             // these assignments fails to compile.
-            this.FillData = FillData;
-            this.StrokeData = StrokeData;
-            this.StrokeWidth = StrokeWidth;
-            this.StrokeMiterLimit = StrokeMiterLimit;
-            this.StrokeLineCap = StrokeLineCap;
-            this.CanvasWidth = CanvasWidth;
-            this.CanvasHeight = CanvasHeight;
-            this.Margin = Margin;
+            this.FillData = geometryData;
+            this.StrokeData = geometryData2;
+            this.StrokeWidth = strokeThickness;
+            this.StrokeMiterLimit = strokeMiterLimit;
+            this.StrokeLineCap = strokeLineCap;
+            this.CanvasWidth = viewboxWidth;
+            this.CanvasHeight = viewboxHeight;
+            this.Margin = margin;
         }
     }
 }

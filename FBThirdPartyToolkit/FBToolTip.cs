@@ -1,0 +1,34 @@
+using System.Windows;
+
+namespace FBThirdPartyToolkit
+{
+    /// <summary>
+    /// The corner of a tool tip box that its arrow points from, toward the target.
+    /// </summary>
+    public enum FBToolTipArrowPlacement
+    {
+        BottomLeft,
+        RightTop,
+        TopLeft,
+        BottomRight
+    }
+
+    /// <summary>
+    /// The attached ArrowPlacement that a tool tip template reads to draw its arrow.
+    /// </summary>
+    public static class FBToolTip
+    {
+        public static readonly DependencyProperty ArrowPlacementProperty = DependencyProperty.RegisterAttached("ArrowPlacement", typeof(FBToolTipArrowPlacement), typeof(FBToolTip),
+            new FrameworkPropertyMetadata(FBToolTipArrowPlacement.BottomLeft, FrameworkPropertyMetadataOptions.Inherits));
+
+        public static FBToolTipArrowPlacement GetArrowPlacement(DependencyObject element)
+        {
+            return (FBToolTipArrowPlacement)element.GetValue(ArrowPlacementProperty);
+        }
+
+        public static void SetArrowPlacement(DependencyObject element, FBToolTipArrowPlacement value)
+        {
+            element.SetValue(ArrowPlacementProperty, value);
+        }
+    }
+}
