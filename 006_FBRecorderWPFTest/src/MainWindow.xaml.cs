@@ -1305,8 +1305,8 @@ namespace FBRecorderWPFTest {
         }
 
         /// <summary>
-        /// Hides the main window while recording from the selector and copies the selected
-        /// rectangle into the region boxes.
+        /// Hides the main window while recording from the selector, copies the selected
+        /// rectangle into the region boxes and starts the recording.
         /// </summary>
         private void RegionSelectionForm_StartRecord(object sender, RoutedEventArgs e) {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
@@ -1314,14 +1314,17 @@ namespace FBRecorderWPFTest {
 
             UpdateFullscreenSettings(true);
 
+            if (CheckSettings()) StartRecording();
+
             if (regionSelectionForm != null) {
-                regionSelectionForm.IsRecording = true;
+                regionSelectionForm.IsRecording = pFBRecorder.IsRecording();
             }
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
         }
 
         private void RegionSelectionForm_StopRecord(object sender, RoutedEventArgs e) {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
+            StopRecording();
             if (regionSelectionForm != null) {
                 regionSelectionForm.IsRecording = false;
                 regionSelectionForm.Show();

@@ -45,7 +45,7 @@ namespace FBRecorderWPFTest
             System.Drawing.Size size = new System.Drawing.Size();
             UInt64 u64DrawTime = 0;
 
-            IntPtr scenePtr = this.pFBRecorderCore.GetCaptureDeviceImageAsD3D9SurfacePtr(0, ref size, ref u64DrawTime);
+            IntPtr scenePtr = this.pFBRecorderCore.GetCaptureDeviceImageAsD3D9SurfacePtr(this.i32CaptureDeviceIndex, ref size, ref u64DrawTime);
 
             // A frame is handed to WPF only when a surface exists and its draw time differs from
             // the last one shown; otherwise the D3DImage keeps showing the previous back buffer.

@@ -57,7 +57,7 @@ namespace FBMediaInfoCore
         unsafe private TOpenMediaProgressorCallbackProxy* pOpenMediaProgressorCallbackProxy;
         public unsafe TOpenMediaProgressorCallbackProxyCore(TOpenMediaProgressorEvent pOpenMediaProgressorEvent)
         {
-            this.pOpenMediaProgressorEvent = null;
+            this.pOpenMediaProgressorEvent = pOpenMediaProgressorEvent;
             this.pOpenMediaProgressorCallbackProxy = null;
 
             // With a null event nothing is allocated, so later disposal finds nothing to release.
@@ -95,6 +95,16 @@ namespace FBMediaInfoCore
             }
         }
   
+        ~TOpenMediaProgressorCallbackProxyCore()
+        {
+            Dispose(false);
+        }
+
+        internal unsafe TOpenMediaProgressorCallbackProxy* Native()
+        {
+            return this.pOpenMediaProgressorCallbackProxy;
+        }
+
         private void DisposeManaged()
         {
             DisposeUnmanaged();
