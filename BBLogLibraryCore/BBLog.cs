@@ -86,7 +86,7 @@ namespace BBLogLibraryCore
                 var company = asm.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
                 var product = asm.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
 
-                return GetLogFolderPath(string.IsNullOrEmpty(company) ? "FlashBack" : company, string.IsNullOrEmpty(product) ? asm.GetName().Name : product, "Logs");
+                return GetLogFolderPath(string.IsNullOrEmpty(company) ? "FBRecorder" : company, string.IsNullOrEmpty(product) ? asm.GetName().Name : product, "Logs");
             }
         }
 

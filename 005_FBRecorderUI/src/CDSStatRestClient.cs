@@ -7,7 +7,6 @@ using System.Threading;
 using PrideVex;
 using BBLogLibraryCore;
 using Newtonsoft.Json;
-using FBSettings;
 using FBUtils;
 
 namespace FBRecorderUI

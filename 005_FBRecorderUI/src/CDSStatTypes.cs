@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Reflection;
 using BBLogLibraryCore;
 using Newtonsoft.Json;
-using FBSettings;
 using FBUtils;
 
 namespace FBRecorderUI

@@ -45,7 +45,6 @@ namespace FBRecorderUI
     public class CrashStat
     {
         FileStream crashStatFile;
-        App app = (App)Application.Current;
 
         Guid lastCrashId = Guid.Empty;
 

@@ -60,7 +60,7 @@ namespace FBRecorderUI
 			if(valid)
 				valid=CheckAndUpdateLicense(licenseKey, isOfflineLicense, isLicenseFile);
 			else
-				CDSLicense.ShowLicenseErrorMessage(this, CDSLicense.VerifyLicenseResult.Invalid, FBConst.AppNameFriendly, FBConst.AppNameLong, MainWindow.SupportLink, MainWindow.LicenseHelpLink, FBConst.AccountUrl, MainWindow.SalesLink, null, true, isLicenseFile);
+				CDSLicense.ShowLicenseErrorMessage(this, CDSLicense.VerifyLicenseResult.Invalid, null, true, isLicenseFile);
 			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", valid);
 			return valid;
 		}
@@ -70,7 +70,7 @@ namespace FBRecorderUI
 			BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 			LicenceData licenseData;
 			ExtraLicenceDetails extraLicenseDetails;
-			CDSLicense.VerifyLicenseResult res=CDSLicense.CheckLicenseOnServer(FBConst.CDSUrl, licenseKey, isOfflineLicense, FBConst.ProductNameLong, FBConst.AppVersion, FBConst.AppLangFull, out licenseData, out extraLicenseDetails);
+			CDSLicense.VerifyLicenseResult res=CDSLicense.CheckLicenseOnServer(licenseKey, isOfflineLicense, out licenseData, out extraLicenseDetails);
 			if(res==CDSLicense.VerifyLicenseResult.Valid)
 			{
 				// Save/update license if user provided a new license key or
@@ -90,7 +90,7 @@ namespace FBRecorderUI
 			}
 			else
 			{
-				CDSLicense.ShowLicenseErrorMessage(this, res, FBConst.AppNameFriendly, FBConst.AppNameLong, MainWindow.SupportLink, MainWindow.LicenseHelpLink, FBConst.AccountUrl, MainWindow.SalesLink, licenseData, true, isLicenseFile);
+				CDSLicense.ShowLicenseErrorMessage(this, res, licenseData, true, isLicenseFile);
 			}
 			bool valid=res==CDSLicense.VerifyLicenseResult.Valid;
 			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", valid);

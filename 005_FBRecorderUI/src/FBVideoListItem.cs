@@ -1,6 +1,5 @@
 using System.Windows;
 using FBUtils;
-using BBUtils;
 
 namespace FBRecorderUI
 {

@@ -1,6 +1,4 @@
 using BBLogLibraryCore;
-using BBUtils;
-using FBTypes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -324,6 +322,14 @@ namespace FBRecorderUI
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", isOk);
             return isOk;
+        }
+
+        /// <summary>
+        /// Every limit applies unless the licence verified with the status Valid.
+        /// </summary>
+        internal static bool IsLicenseLimited(RegSysLicenceStatus licenseStatus)
+        {
+            return licenseStatus != RegSysLicenceStatus.Valid;
         }
 
         internal static VerifyLicenseResult CheckLicenseOnServer(string license, bool isOfflineLicense, out LicenceData licenseData, out ExtraLicenceDetails extraDetails)

@@ -15,11 +15,8 @@ using BBAudioCore;
 
 using FBRecorderCore;
 using FBRecorderUI.Properties;
-using FBRecorderUI.Controls;
-using FBRecorderUI.Controls.Tools;
 using FBUtils;
 using FBStyleNew;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using Microsoft.Win32;
 
 namespace FBRecorderUI
@@ -40,8 +37,8 @@ namespace FBRecorderUI
             {
                 var options = new BBProgressDialogOptions
                 {
-                    Caption = Resources.Save_progress,
-                    Text = Resources.Saving_your_recording_Please_wait_d,
+                    Caption = Properties.Resources.Save_progress,
+                    Text = Properties.Resources.Saving_your_recording_Please_wait_d,
                     InfiniteProgress = true,
                     DisableCancel = true,
                     VisibilityDelay = TimeSpan.FromSeconds(5)
@@ -79,11 +76,11 @@ namespace FBRecorderUI
                     PauseRecording();
                 var dialogOptions = new BBDialogOptions
                 {
-                    Caption = Resources.Restrart_recording,
-                    Text = Resources.Do_you_want_to_cancel_this_recording_q,
+                    Caption = Properties.Resources.Restrart_recording,
+                    Text = Properties.Resources.Do_you_want_to_cancel_this_recording_q,
                     Buttons = BBMessageBoxButtons.YesNo,
-                    Button1Name = Resources.Restrart_recording,
-                    Button2Name = Resources.Resume
+                    Button1Name = Properties.Resources.Restrart_recording,
+                    Button2Name = Properties.Resources.Resume
                 };
                 if (BBDialog.Show(dialogOptions) != BBDialogResult.Button1)
                 {
@@ -117,11 +114,11 @@ namespace FBRecorderUI
                     PauseRecording();
                 var dialogOptions = new BBDialogOptions
                 {
-                    Caption = Resources.Cancel_recording,
-                    Text = Resources.Do_you_want_to_cancel_this_recording_and_lost_q,
+                    Caption = Properties.Resources.Cancel_recording,
+                    Text = Properties.Resources.Do_you_want_to_cancel_this_recording_and_lost_q,
                     Buttons = BBMessageBoxButtons.YesNo,
-                    Button1Name = Resources.Cancel_recording,
-                    Button2Name = Resources.Resume,
+                    Button1Name = Properties.Resources.Cancel_recording,
+                    Button2Name = Properties.Resources.Resume,
                     Topmost = true
                 };
                 if (BBDialog.Show(dialogOptions) != BBDialogResult.Button1)
@@ -160,11 +157,11 @@ namespace FBRecorderUI
             {
                 if (IsLargeRecordArea)
                 {
-                    BBDialog.Show(Resources.Maximum_resolution_exceeded, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
+                    BBDialog.Show(Properties.Resources.Maximum_resolution_exceeded, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                 }
                 else
                 {
-                    BBDialog.Show(Resources.Select_Screen_or_Webcam_to_start_recording, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
+                    BBDialog.Show(Properties.Resources.Select_Screen_or_Webcam_to_start_recording, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                 }
                 BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit with false, btnStartRecording.IsEnabled = false");
                 return false;
@@ -232,7 +229,7 @@ namespace FBRecorderUI
             startStopRecordingInProcess = true;
             if (!pFBRecorder.PauseRecording())
             {
-                BBDialog.Show(Resources.Unable_to_pause_recording, Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Unable_to_pause_recording, Properties.Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, unable to pause recording");
                 startStopRecordingInProcess = false;
                 return;
@@ -257,7 +254,7 @@ namespace FBRecorderUI
             startStopRecordingInProcess = true;
             if (!pFBRecorder.ContinueRecording())
             {
-                BBDialog.Show(Resources.Unable_to_resume_recording, Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Unable_to_resume_recording, Properties.Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, unable to resume recording");
                 startStopRecordingInProcess = false;
                 return;
@@ -386,6 +383,7 @@ namespace FBRecorderUI
                 // 1720, giving a 200-wide rect ending at 1920.
                 recordRect.Width = (int)Math.Min(regionMinRect.Width, desktopRect.X + desktopRect.Width - recordRect.X);
                 recordRect.X -= (int)regionMinRect.Width - recordRect.Width;
+                recordRect.Width = (int)regionMinRect.Width;
             }
             if (recordRect.Height < regionMinRect.Height)
             {
@@ -393,6 +391,7 @@ namespace FBRecorderUI
                 // shortfall so the full minimum height fits.
                 recordRect.Height = (int)Math.Min(regionMinRect.Height, desktopRect.Y + desktopRect.Height - recordRect.Y);
                 recordRect.Y -= (int)regionMinRect.Height - recordRect.Height;
+                recordRect.Height = (int)regionMinRect.Height;
             }
 
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit with {0}", recordRect); 

@@ -266,7 +266,7 @@ namespace FBRecorderUI
             return TFBVideoEncoderParametersCore.GetPreferredH264EncoderFromArray(videoEncoders, app.recorderSettings.VideoEncoderType, app.recorderSettings.VideoEncoderName, app.recorderSettings.IsVideoEncoderHardware, IsX264ExeExists());
         }
 
-        private InitRecorderResult InitRecorderSettingsVideo(TFBRecorderSettingsCore FBRecorderSettingsCore)
+        private InitRecorderResult InitRecorderSettingsVideo(TFBRecorderSettingsCore FBRecorderSettingsCore, FBRecordInfo recordInfo)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
@@ -321,7 +321,7 @@ namespace FBRecorderUI
                 // Trial version has limited video resolution functionality
                 if (resultHeight > 720)
                 {
-                    curRecordInfo.LimitedSDMode = true;
+                    recordInfo.LimitedSDMode = true;
                     // The SD cap keeps the aspect ratio. For example, 2560x1440 gives a ratio of
                     // about 1.778, so 720 * 1.778 = 1280 and the output is 1280x720. The width is
                     // truncated and then made even. The height is fixed at 720, so its odd check

@@ -1,15 +1,11 @@
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBCommunication;
-using FBPlayerMSE;
 using FBRecorderCore;
 using FBRecorderUI.Properties;
 using FBTypesCore;
 using FBUtils;
 using MaterialDesignThemes.Wpf;
-using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.Win32;
-using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -272,7 +268,7 @@ namespace FBRecorderUI
             }
             TFBRecorderSettingsCore FBRecorderSettingsCore = new TFBRecorderSettingsCore();
             FBRecorderSettingsCore.sRecordingFilename = recordInfo.Path;
-            InitRecorderResult initVideoResult = InitRecorderSettingsVideo(FBRecorderSettingsCore);
+            InitRecorderResult initVideoResult = InitRecorderSettingsVideo(FBRecorderSettingsCore, recordInfo);
             if (initVideoResult != InitRecorderResult.Success)
             {
                 BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, InitRecorderSettingsVideo failed");
@@ -341,6 +337,7 @@ namespace FBRecorderUI
                 {
                     BBLog.Warning(MethodBase.GetCurrentMethod(), "Exit, upgrade popup closed by X");
                     ShowMainUI(true);
+                    regionFrame.SetVisible(true);
                     startStopRecordingInProcess = false;
                     return;
                 }
@@ -396,6 +393,126 @@ namespace FBRecorderUI
                 startStopRecordingInProcess = false;
                 Dispatcher.Invoke(() =>
                 {
+                    if (t.Result != InitRecorderResult.Success)
+                    {
+                        // With noUI the failure is not shown, but the failure cleanup below still
+                        // runs.
+                        if (noUI == false)
+                        {
+                            switch (t.Result)
+                            {
+                                case InitRecorderResult.FileNotFound:
+                                    {
+                                        BBDialog dlg = BBDialog.Create(new BBDialogOptions
+                                        {
+                                            Caption = Properties.Resources.Cannot_Create_Video_File,
+                                            Text = string.Format(Properties.Resources.Flashback_could_not_create_your_video_file_p, app.recorderSettings.SavePath),
+                                            Icon = BBMessageBoxIcon.Error
+                                        });
+
+                                        // cancelAction is set to true for every link, so the dialog
+                                        // itself never navigates. Only the send-report link does
+                                        // anything, and it closes the dialog first.
+                                        dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) =>
+                                        {
+                                            if (navigateAction == "fb://sendreport/")
+                                            {
+                                                dlg.ManualClose();
+
+                                                // BeginInvoke queues the bug report, so it opens after
+                                                // this handler returns and the dialog has closed. It
+                                                // does not open from inside the dialog's own event.
+                                                Dispatcher.BeginInvoke((Action)(() =>
+                                                {
+                                                    OpenBugReport();
+                                                }));
+                                            }
+                                            cancelAction = true;
+                                        };
+
+                                        dlg.ShowDialog();
+                                        break;
+                                    }
+
+                                case InitRecorderResult.PathNotFound:
+                                    {
+                                        BBDialog dlg = BBDialog.Create(new BBDialogOptions
+                                        {
+                                            Caption = Properties.Resources.Recordings_Folder_Not_Found,
+                                            Text = String.Format(Properties.Resources.Flashback_could_not_find_the_recordings_folder_p, app.recorderSettings.SavePath),
+                                            Icon = BBMessageBoxIcon.Error
+                                        });
+
+                                        dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) =>
+                                        {
+                                            if (navigateAction == "fb://sendreport/")
+                                            {
+                                                dlg.ManualClose();
+                                                Dispatcher.BeginInvoke((Action)(() =>
+                                                {
+                                                    OpenBugReport();
+                                                }));
+                                            }
+                                            cancelAction = true;
+                                        };
+
+                                        dlg.ShowDialog();
+                                        break;
+                                    }
+
+                                case InitRecorderResult.Win32Error:
+                                    {
+                                        BBDialog dlg = BBDialog.Create(new BBDialogOptions
+                                        {
+                                            Caption = Properties.Resources.Unable_to_start_recording,
+                                            Text = Properties.Resources.Flashback_could_not_start_recording,
+                                            Icon = BBMessageBoxIcon.Error
+                                        });
+
+                                        dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) =>
+                                        {
+                                            if (navigateAction == "fb://sendreport/")
+                                            {
+                                                dlg.ManualClose();
+                                                Dispatcher.BeginInvoke((Action)(() =>
+                                                {
+                                                    OpenBugReport();
+                                                }));
+                                            }
+                                            cancelAction = true;
+                                        };
+
+                                        dlg.ShowDialog();
+                                        break;
+                                    }
+
+                                case InitRecorderResult.AccessDenied:
+                                    BBDialog.Show(string.Format(Properties.Resources.Flashback_could_not_access_the_recordings_folder_p, app.recorderSettings.SavePath),
+                                        Properties.Resources.Access_Denied, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                                    break;
+
+                                case InitRecorderResult.FailedInit:
+                                    BBDialog.Show(Properties.Resources.Unable_to_init_recording, Properties.Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                                    break;
+                                case InitRecorderResult.NoVideoEncoder:
+                                    BBDialog.Show(Properties.Resources.Unable_to_find_video_encoder, Properties.Resources.Error, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                                    break;
+                            }
+                        }
+
+                        // On failure the current record info is dropped before the side panel
+                        // closes and the UI returns to its idle state.
+                        curRecordInfo = null;
+
+                        // Close the sidepanel
+                        if (sidePanel != null)
+                        {
+                            sidePanel.DoClose();
+                            sidePanel = null;
+                        }
+
+                        SetScheduledTaskStopRecording(false);
+                    }
                     if (t.Result == InitRecorderResult.AlreadyRecording)
                     {
                         ShowMainUI(true);
@@ -452,8 +569,8 @@ namespace FBRecorderUI
                         return;
                     }
                     // This branch has no return; it falls through to the Success check, which is
-                    // false here.
-                    if (t.Result == InitRecorderResult.FailedInit)
+                    // false here. It also takes NoVideoEncoder and Undefined.
+                    if (t.Result == InitRecorderResult.FailedInit || t.Result == InitRecorderResult.NoVideoEncoder || t.Result == InitRecorderResult.Undefined)
                     {
                         ShowMainUI(true);
                         if (regionFrame != null)
@@ -465,13 +582,79 @@ namespace FBRecorderUI
                     }
                     if (t.Result == InitRecorderResult.Success)
                     {
-                        // Short-circuit order matters: StartRecording is only tried when a UI is
-                        // shown and the countdown was not cancelled. Every other case, including
-                        // noUI, a failed start or regionFrame.bRecording already set, goes to
+                        // Settings are saved only once preparation has succeeded, just before
+                        // recording starts.
+                        app.recorderSettings.Save(false);
+                        app.commonSettings.Save(false);
+
+                        // When the webcam is recorded as its own track or a scheduled task drives
+                        // the recording, the preview is stopped before StartRecording and reopened
+                        // from the core webcam below.
+                        if (IsVideoCaptureAsSeparateTrack || scheduledTaskRecording != null)
+                            regionFrame.StopWebcamPreview(true);
+
+                        // Short-circuit order matters: StartRecording is only tried for a start
+                        // with no UI or when the countdown was not cancelled. Every other case,
+                        // including a failed start or regionFrame.bRecording already set, goes to
                         // StopRecordingUI.
-                        if (!noUI && proceed && StartRecording() && !regionFrame.bRecording)
+                        if ((noUI || proceed) && StartRecording() && !regionFrame.bRecording)
                         {
                             BBLog.Info(MethodBase.GetCurrentMethod(), "Starting recording.");
+
+                            // The core webcam preview is skipped only for a scheduled recording
+                            // that does not record a track per device.
+                            if (IsVideoCaptureAsSeparateTrack || scheduledTaskRecording != null)
+                            {
+                                if (scheduledTaskRecording == null || app.recorderSettings.VideoCaptureTrackPerDevice == true)
+                                    regionFrame.StartPreviewFromCoreWebcam();
+                            }
+
+                            // This flag is cleared once recording has started.
+                            fileWatcherUpdateFile = false;
+
+                            // Need to start the timer for the sidepanel
+                            if (sidePanel != null)
+                                sidePanel.StartTimer();
+
+                            // The title is assigned before the entry is added to the list, so the
+                            // saved list holds the new title.
+                            curRecordInfo.Title = GetNextVideoTitle();
+
+                            // We have to add the new file to the list here to be able to monitor the file size
+                            app.recordsList.Files.Add(curRecordInfo);
+
+                            // Auto trimming
+                            if (app.recorderSettings.AutoTrimmingEnabled)
+                                curRecordInfo.TrimLength = app.recorderSettings.AutoTrimmingMinutes * 60;
+
+                            app.recordsList.Save(false);
+
+                            UpdateTrayIcon();
+
+                            if (app.recorderSettings.AutoTrimmingEnabled)
+                            {
+                                // Set up a second recorder in the background to speed up the display of the red recording icon.
+                                pFBRecorderSecond = new TFBRecorderCore(pFBGlobalData);
+
+                                // The next record info is prepared together with a new recorder, so
+                                // the two must stay paired. It is cleared below if that recorder fails
+                                // to prepare.
+                                nextRecordInfo = CreateNexRecordInfo(null);
+
+                                BBLog.Info(MethodBase.GetCurrentMethod(), "Init second recorder");
+
+                                // This task is not awaited, so the UI continues while the second
+                                // recorder prepares. The continuation reads task.Result only after the
+                                // task has finished, so it does not block, and it may run off the UI
+                                // thread.
+                                InitRecording(pFBRecorderSecond, nextRecordInfo).ContinueWith(task =>
+                                {
+                                    var x = task.Result;
+                                    if (x != InitRecorderResult.Success)
+                                        nextRecordInfo = null;
+                                }).ConfigureAwait(false);
+                            }
+
                             regionFrame.ExtendedRecordingUI();
                             ShowMainUI(false);
                             regionFrame.SetVisible(true);
@@ -481,6 +664,8 @@ namespace FBRecorderUI
                         else
                         {
                             BBLog.Warning(MethodBase.GetCurrentMethod(), "Stop recoriding at once");
+                            // The record was never listed, so there is nothing to save for it.
+                            curRecordInfo = null;
                             StopRecordingUI();
                         }
                     }

@@ -16,8 +16,6 @@ using Microsoft.Win32;
 using PrideVex;            // BBUtils
 using BBLogLibraryCore;    // BBLog
 using BBCustomControlsNew; // BBSoundMeter
-using BBCustomControlsNew.LowerThirds;
-using FBStyle;             // FBButton
 using FBUtils;           // FBConst
 
 using BBAudioCore;
@@ -30,13 +28,9 @@ using FBThirdPartyToolkit.MahApps; // BBTreeHelpers
 
 using MaterialDesignThemes.Wpf;
 
-using FBEditor;
 using System.Net.Http;
 using Newtonsoft.Json;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Drawing.Imaging;
-using PrideVex.WPF;
-using FBStyleNew.Controls;
 using FBThirdPartyToolkit;
 
 namespace FBRecorderUI
@@ -256,7 +250,7 @@ namespace FBRecorderUI
                 {
                   // StartRecording is only attempted when initialisation returned Ok, because of
                   // the short-circuit.
-                  if (t.Result == InitRecorderResult.Ok && StartRecording())
+                  if (t.Result == InitRecorderResult.Success && StartRecording())
                   {
                     if (IsVideoCaptureAsSeparateTrack)
                     {
@@ -277,7 +271,7 @@ namespace FBRecorderUI
                       BBLog.Info(MethodBase.GetCurrentMethod(), "Init second recorder");
                       InitRecording(pFBRecorderSecond, nextRecordInfo).ContinueWith(task =>
                       {
-                        if (task.Result != InitRecorderResult.Ok)
+                        if (task.Result != InitRecorderResult.Success)
                           nextRecordInfo = null;
                       }).ConfigureAwait(false);
                     }
@@ -438,7 +432,7 @@ namespace FBRecorderUI
       if ((sender as MenuItem).Tag == null)
       {
         displays = displayAdaptersList;
-        title = string.Format(Resources.Displays_n, (sender as MenuItem).Header);
+        title = string.Format(Properties.Resources.Displays_n, (sender as MenuItem).Header);
         var desktopRect = GetDesktopRect();
       }
       else
@@ -610,8 +604,8 @@ namespace FBRecorderUI
         {
           switch (_e.Kind)
           {
-            // Show from the videos window means the user is returning to the main UI.
-            case FBWindowEventKind.Show:
+            // Hide from the videos window means the user is returning to the main UI.
+            case FBWindowEventKind.Hide:
               videosWindowVisible = false;
               UpdatePositionOnMonitor((Rect)_e.Data);
               ShowAllMainUI(true, true);
@@ -660,8 +654,8 @@ namespace FBRecorderUI
         var title = rec.Title;
         // A title that already ends with the copy suffix is reused as it is, so suffixes do not
         // pile up on repeated copies.
-        if (!rec.Title.EndsWith(string.Format(Resources.Copy_format, "")))
-          title = string.Format(Resources.Copy_format, rec.Title);
+        if (!rec.Title.EndsWith(string.Format(Properties.Resources.Copy_format, "")))
+          title = string.Format(Properties.Resources.Copy_format, rec.Title);
 
         result = app.recordsList.Copy(id, app.recorderSettings.SavePath, title);
         // A null result means no copy was made. The list is saved and refreshed only when a copy

@@ -28,7 +28,6 @@ using System.Windows.Threading;
 using FBUtils;
 using FBThirdPartyToolkit.MahApps;
 using BBAudioControls;
-using TemporaryFiles;
 
 namespace FBRecorderUI
 {
@@ -620,7 +619,7 @@ namespace FBRecorderUI
             {
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit, 'hide to tray option is selected', hiding window");
                 HideToTray();
-                this.SaveSettings();
+                this.SaveSettings(false);
 
                 return false;
             }
@@ -767,7 +766,7 @@ namespace FBRecorderUI
             // by the user.
             if (!app.IsAutostarted)
             {
-                if (app.LicenseStatus == FBRecorderCore.FBLicenseStatus.Full)
+                if (app.LicenseStatus == RegSysLicenceStatus.Valid)
                 {
                     if (app.commonSettings.MessageOnFullLicense)
                     {

@@ -299,6 +299,7 @@ namespace FBRecorderUI
                     while (recs.Count > 2)
                     {
                         this.DeleteRecordingData(recs[0]);
+                        app.recordsList.Remove(recs[0].Id);
                         recs.RemoveAt(0);
                     }
 

@@ -489,7 +489,7 @@ namespace FBRecorderUI
       // chosen, the close is cancelled and the main UI is shown instead. DialogResult is set later
       // through the dispatcher, outside this Closing handler, so the dialog then closes as
       // accepted and ShowDialog returns true.
-      if(currentSettingsDialog != null && currentSettingsDialog.Owner == this && this.Visibility != Visibility.Visible && currentSettingsDialog.closeMode == OnSettingCloseMode.None)
+      if(currentSettingsDialog != null && currentSettingsDialog.Owner == this && this.Visibility != Visibility.Visible && currentSettingsDialog.closeMode == OnSettingCloseMode.Normal)
       {
         e.Cancel = true;
 

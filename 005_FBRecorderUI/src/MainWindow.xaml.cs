@@ -16,7 +16,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using WindowSizeConst = FBStyle.WindowSizeConst;
 using System.Windows.Media.Animation;
 using BBAudioCore;
 using BBLogLibraryCore;
@@ -44,7 +43,7 @@ namespace FBRecorderUI
         private System.Drawing.Icon iconNormal;
         private System.Drawing.Icon iconRecording;
 
-        public FBCloseMode closeMode = FBCloseMode.Actions;
+        public FBCloseMode closeMode = FBCloseMode.Normal;
 
         internal RegionFrame regionFrame;
 

@@ -1,7 +1,5 @@
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBEditorCore.Core;
-using FBSettings;
 using FBUtils;
 using System;
 using System.Reflection;

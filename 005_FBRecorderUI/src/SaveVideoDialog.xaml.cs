@@ -1,7 +1,5 @@
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBEditorCore.Core;
-using FBSettings;
 using FBTypesCore;
 using FBUtils;
 using System;

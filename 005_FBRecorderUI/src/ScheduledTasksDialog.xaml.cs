@@ -3,7 +3,6 @@ using BBLogLibraryCore;
 using FBRecorderCore;
 using FBRecorderUI.Properties;
 using FBUtils;
-using FBUtils.Extensions;
 using System;
 using System.Reflection;
 using System.Windows;
@@ -136,7 +135,7 @@ namespace FBRecorderUI
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             var item = (sender as FrameworkElement).DataContext as ScheduledTaskItem;
             // Confirmation is asked only for a running task; any other task is deleted at once.
-            if (item.Task.Status != FBScheduledTaskStatus.Running || MessageBox.Show(Resources.Delete_the_task_q, Title, BBMessageBoxButtons.YesNo, BBMessageBoxIcon.Question, this) == BBDialogResult.Yes)
+            if (item.Task.Status != FBScheduledTaskStatus.Running || MessageBox.Show(Properties.Resources.Delete_the_task_q, Title, BBMessageBoxButtons.YesNo, BBMessageBoxIcon.Question, this) == BBDialogResult.Yes)
             {
                 mainWindow.Scheduler.DeleteTask(item);
             }

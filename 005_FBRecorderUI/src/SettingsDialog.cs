@@ -658,7 +658,11 @@ namespace FBRecorderUI
                 this.app.recorderSettings.IsVideoEncoderHardware = encoder.bHardware;
             }
 
-            this.app.recorderSettings.ScreenCaptureMode = (TFBCaptureModeCore)this.cbxCaptureMode.SelectedItem;
+            // A stored mode the list does not offer (e.g. WGC) leaves no selection and is kept.
+            if (this.cbxCaptureMode.SelectedItem != null)
+            {
+                this.app.recorderSettings.ScreenCaptureMode = (TFBCaptureModeCore)this.cbxCaptureMode.SelectedItem;
+            }
 
             if (this.cbxFPS.SelectedItem != null)
             {
@@ -785,13 +789,17 @@ namespace FBRecorderUI
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            this.mainWindow.removeBackgroundModel = (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem;
-            this.mainWindow.removeBackgroundSubProvider = (TFBSubProviderTypeCore)this.cbNNSubProvider.SelectedItem;
+            // A value the lists do not offer (e.g. the main window defaults) leaves no selection and is kept.
+            if (this.cbRemoveBackgroundModel.SelectedItem != null)
+                this.mainWindow.removeBackgroundModel = (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem;
+            if (this.cbNNSubProvider.SelectedItem != null)
+                this.mainWindow.removeBackgroundSubProvider = (TFBSubProviderTypeCore)this.cbNNSubProvider.SelectedItem;
             this.mainWindow.removeBackgroundThreshold = (double)this.cbThreshold.SelectedItem;
             this.mainWindow.removeBackgroundEachNFrame = (int)this.cbEachNFrame.SelectedItem;
             this.mainWindow.removeBackgroundMaskBlurKernelSize = (int)this.cbMaskBlurKernelSize.SelectedItem;
             this.mainWindow.removeBackgroundBlurIterations = (int)this.cbBlurIterations.SelectedItem;
-            this.mainWindow.removeBackgroundBlurSigma = (TGaussianBlurSigmaCore)this.cbBlurSigma.SelectedItem;
+            if (this.cbBlurSigma.SelectedItem != null)
+                this.mainWindow.removeBackgroundBlurSigma = (TGaussianBlurSigmaCore)this.cbBlurSigma.SelectedItem;
             this.mainWindow.removeBackgroundBoxBlurKernelSize = (int)this.cbBoxBlurKernelSize.SelectedItem;
             this.mainWindow.removeBackgroundBlurMask = (bool)this.cbBlurMask.IsChecked;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -1148,8 +1156,8 @@ namespace FBRecorderUI
             logOpts.AttachedFiles = this.ctrlAttachedFiles.Items.Cast<AttachedFileItem>().Select(x => x.FilePath).ToArray();
             logOpts.TextBottom = string.Concat("Sent from:",
                                                 "\r\nFlashback Express: v" + BBUtils.GetApplicationVersion(),
-                                                "\r\nLicenseId: " + this.app.LicenseDetails.LicenceInfo.Key,
-                                                "\r\nLicense OwnerEmail: " + this.app.LicenseDetails.LicenceInfo.OwnerEmail,
+                                                "\r\nLicenseId: " + this.app.LicenseDetails?.LicenceInfo?.Key,
+                                                "\r\nLicense OwnerEmail: " + this.app.LicenseDetails?.LicenceInfo?.OwnerEmail,
                                                 "\r\nIsGuest: " + this.app.IsLicenseLimited);
 
             // The options are sent as JSON through a log notification, so the sending happens
@@ -1572,8 +1580,8 @@ namespace FBRecorderUI
             this.sepMaintenanceId.Visibility = string.IsNullOrEmpty(this.app.MaintenanceId) ? Visibility.Collapsed : Visibility.Visible;
             this.lblMaintenanceIdHeader.Visibility = string.IsNullOrEmpty(this.app.MaintenanceId) ? Visibility.Collapsed : Visibility.Visible;
             this.pnlMaintenanceId.Visibility = string.IsNullOrEmpty(this.app.MaintenanceId) ? Visibility.Collapsed : Visibility.Visible;
-            gridLicenseAdd.Visibility = (this.app.LicenseStatus != LicenseCheckResult.Missing) ? Visibility.Visible : Visibility.Collapsed;
-            gridLicenseExists.Visibility = (this.app.LicenseStatus == LicenseCheckResult.Missing) ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseAdd.Visibility = (this.app.LicenseStatus == RegSysLicenceStatus.Unknown) ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseExists.Visibility = (this.app.LicenseStatus != RegSysLicenceStatus.Unknown) ? Visibility.Visible : Visibility.Collapsed;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 

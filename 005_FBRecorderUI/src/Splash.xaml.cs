@@ -36,7 +36,7 @@ namespace FBRecorderUI
 			WndHandle=new WindowInteropHelper(this).EnsureHandle();
 		}
 
-		internal void Close()
+		internal new void Close()
 		{
 			skipClose=false;
 			base.Close();

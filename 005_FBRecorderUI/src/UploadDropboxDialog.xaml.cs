@@ -411,7 +411,11 @@ namespace FBRecorderUI
                             return;
                         }
 
-                        DoUpload(t.Result, true);
+                        // A render that ends after the dialog was closed is dropped, not uploaded.
+                        if (cancellationTokenSource.IsCancellationRequested)
+                            BBUtils.TryDeleteFile(t.Result);
+                        else
+                            DoUpload(t.Result, true);
                     });
                 })
                 .ConfigureAwait(false);
@@ -669,10 +673,8 @@ namespace FBRecorderUI
                             bool result = uploadSession.State != VideoSessionState.None;
                             if (uploadSession.State == VideoSessionState.Completed)
                             {
-                                // The file name of the source video becomes VideoId. UpdateUI
-                                // shows it in lblUploadVideoUrl, and the copy and view buttons use
-                                // that text.
-                                uploadSession.VideoId = System.IO.Path.GetFileName(videoEditControl.VideoPath);
+                                // Finishing sets VideoId to the shared link. UpdateUI shows it in
+                                // lblUploadVideoUrl, and the copy and view buttons use that text.
                                 result = dropboxClient.FinishVideoUpload(uploadSession, null, null, privacy, out uploadConnectionError);
                             }
                             else

@@ -13,6 +13,7 @@ using PrideVex.Social;
 using BBCustomControlsNew;
 using System.Runtime.CompilerServices;
 using FBRecorderUI.Properties;
+using FBTypesCore;
 
 namespace FBRecorderUI
 {
@@ -359,6 +360,8 @@ namespace FBRecorderUI
 						BBDialog.Show(Properties.Resources.Failed_saving_file, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning);
 						this.Close();
 					}
+					else if (cancellationTokenSource.IsCancellationRequested)
+						BBUtils.TryDeleteFile(t.Result);
 					else
 					{
 						DoUpload(t.Result, true);

@@ -94,13 +94,13 @@ namespace FBRecorderUI {
 
             switch (stage) {
                 case Stage.SavingVideo:
-                    lblUpload.Text = Resources.Saving_video_d;
+                    lblUpload.Text = Properties.Resources.Saving_video_d;
                     lblVideoTitle.Text = Path.GetFileName(videoEditControl.VideoPath);
                     lblProgressSize.Visibility = Visibility.Collapsed;
                     pbProgress.Value = 0;
                     break;
                 case Stage.Uploading:
-                    lblUpload.Text = Resources.Uploading_d;
+                    lblUpload.Text = Properties.Resources.Uploading_d;
                     lblProgressSize.Text = "";
                     lblProgressSize.Visibility = Visibility.Visible;
                     pbProgress.Value = 0;
@@ -274,11 +274,16 @@ namespace FBRecorderUI {
                     videoEditControl.Editor.DeleteSubtitlesImages(srtImages);
 
                     if (string.IsNullOrEmpty(t.Result) && !cancellationTokenSource.IsCancellationRequested) {
-                        BBDialog.Show(Resources.Failed_saving_file, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning, null);
+                        BBDialog.Show(Properties.Resources.Failed_saving_file, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning, null);
                         Close();
                         return;
                     }
 
+                    // A render that ends after the dialog was closed is dropped, not uploaded.
+                    if (cancellationTokenSource.IsCancellationRequested) {
+                        BBUtils.TryDeleteFile(t.Result);
+                        return;
+                    }
                     DoUpload(t.Result, true);
                 });
             }).ConfigureAwait(false);
@@ -301,11 +306,11 @@ namespace FBRecorderUI {
                 Dispatcher.Invoke(() => {
                     // A false result after the user cancelled is not reported as a failure.
                     if (!t.Result && !cancellationTokenSource.IsCancellationRequested) {
-                        string msg = Resources.Failed_uploading_video;
+                        string msg = Properties.Resources.Failed_uploading_video;
                         if (uploadSession != null && uploadSession.Error == VideoSessionError.NoApplicationFolderRights) {
                             // happened when onedrive api returned an error saying that we don't have the right to create
                             // a folder in onedrive
-                            msg = Resources.OneDrive_application_folder_error_text;
+                            msg = Properties.Resources.OneDrive_application_folder_error_text;
                         }
                         BBDialog.Show(msg, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning, null);
                         Close();
@@ -392,7 +397,7 @@ namespace FBRecorderUI {
         private void btnCopyLink_Click(object sender, RoutedEventArgs e) {
             BBLog.Info(BBLog.CurrentMethod(), "Enter");
             if (!BBUtils.TryCopyToClipboard(lblUploadVideoUrl.Text)) {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
             }
             BBLog.Info(BBLog.CurrentMethod(), "Exit");
         }
@@ -400,7 +405,7 @@ namespace FBRecorderUI {
         private void btnCopyUrl_Click(object sender, RoutedEventArgs e) {
             BBLog.Info(BBLog.CurrentMethod(), "Enter");
             if (!BBUtils.TryCopyToClipboard(edtConnectUrl.Text)) {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
             }
             BBLog.Info(BBLog.CurrentMethod(), "Exit");
         }

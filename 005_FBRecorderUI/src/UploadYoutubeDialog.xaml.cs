@@ -5,7 +5,6 @@ using BBLogLibraryCore;
 using FBEditorCore;
 using FBRecorderCore;
 using FBRecorderUI.Properties;
-using FBSettings;
 using FBTypesCore;
 using FBUtils;
 using System;
@@ -136,16 +135,16 @@ namespace FBRecorderUI
                     // Entering Main resets the title and description, so anything typed earlier is
                     // replaced after every Init.
                     edtTitle.Text = videoEditControl.VideoItem.Title;
-                    edtDescription.Text = string.Format(Resources.Created_with_p, FBConst.AppNameLong); ;
+                    edtDescription.Text = string.Format(Properties.Resources.Created_with_p, FBConst.AppNameLong); ;
                     break;
                 case Stage.SavingVideo:
-                    lblUpload.Text = Resources.Saving_video_d;
+                    lblUpload.Text = Properties.Resources.Saving_video_d;
                     lblVideoTitle.Text = Path.GetFileName(videoEditControl.VideoPath);
                     lblProgressSize.Visibility = Visibility.Hidden;
                     pbProgress.Value = 0;
                     break;
                 case Stage.Uploading:
-                    lblUpload.Text = Resources.Uploading_d;
+                    lblUpload.Text = Properties.Resources.Uploading_d;
                     lblProgressSize.Text = "";
                     lblProgressSize.Visibility = Visibility.Visible;
                     pbProgress.Value = 0;
@@ -255,12 +254,23 @@ namespace FBRecorderUI
                 stage = Stage.Init;
                 UpdateUI();
 
-                bool hasSubtitles = false;
                 bool connectionError = false;
 
                 Task.Run(() =>
                 {
-                    return FBRecorderCoreConst.DirectInterface.GetUserInfo(app.secureSettings.GoogleYoutubeAuth, out hasSubtitles, out connectionError);
+                    using (var client = new GoogleClient())
+                    {
+                        // A token the client refreshes while reading the account is saved at once.
+                        client.AuthUpdateEvent += (sender, e) =>
+                        {
+                            if (client.AuthResult != null)
+                            {
+                                app.secureSettings.GoogleYoutubeAuth = new FBAuthToken { Access = client.AccessToken, Refresh = client.RefreshToken };
+                                app.secureSettings.Save(BBHardwareId.Value.ToString());
+                            }
+                        };
+                        return client.GetUserInfo(FBConst.FBGoogleClientId, FBConst.FBGoogleClientSecret, app.secureSettings.GoogleYoutubeAuth.Access);
+                    }
                 }).ContinueWith((t) =>
                 {
                     Dispatcher.Invoke(() =>
@@ -375,9 +385,11 @@ namespace FBRecorderUI
                     // The failure message is shown only when the user did not cancel.
                     if (string.IsNullOrEmpty(t.Result) && !cancellationTokenSource.IsCancellationRequested)
                     {
-                        BBDialog.Show(Resources.Failed_saving_file, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);
+                        BBDialog.Show(Properties.Resources.Failed_saving_file, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);
                         Close();
                     }
+                    else if (cancellationTokenSource.IsCancellationRequested)
+                        BBUtils.TryDeleteFile(t.Result);
                     else
                     {
                         // Passing true drops any previous session, so a newly rendered file always
@@ -419,7 +431,7 @@ namespace FBRecorderUI
                     // upload falls through to the branches below.
                     if (!t.Result && !cancellationTokenSource.IsCancellationRequested)
                     {
-                        BBDialog.Show(Resources.Failed_uploading_video, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);
+                        BBDialog.Show(Properties.Resources.Failed_uploading_video, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);
                         Close();
                     }
                     else
@@ -524,7 +536,7 @@ namespace FBRecorderUI
 
             if (!BBUtils.TryCopyToClipboard(lblUploadVideoUrl.Text))
             {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -536,7 +548,7 @@ namespace FBRecorderUI
 
             if (!BBUtils.TryCopyToClipboard(edtConnectUrl.Text))
             {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -563,11 +575,11 @@ namespace FBRecorderUI
             {
                 // Refreshed access tokens are persisted immediately so that the next session
                 // starts with valid credentials.
-                client.AuthUpdateEvent += (t, a, r, e) => 
+                client.AuthUpdateEvent += (sender, e) => 
                 {
-                    if (t == SocialClient.UpdateType.AccessToken)
+                    if (client.AuthResult != null)
                     {
-                        app.secureSettings.GoogleYoutubeAuth = new FBAuthToken { Access = a, Refresh = r };
+                        app.secureSettings.GoogleYoutubeAuth = new FBAuthToken { Access = client.AccessToken, Refresh = client.RefreshToken };
                         app.secureSettings.Save(BBHardwareId.Value.ToString());
                     }
                 };

@@ -1,9 +1,7 @@
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using BBUtils;
 using FBEditorCore;
 using FBRecorderCore;
-using FBSettings;
 using FBThirdPartyToolkit;
 using FBTypesCore;
 using Microsoft.WindowsAPICodePack.Dialogs;

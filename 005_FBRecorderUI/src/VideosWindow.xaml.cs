@@ -1,15 +1,10 @@
 namespace FBRecorderUI {
     using PrideVex;
     using BBCustomControlsNew;
-    using BBFormatSettingsCore;
     using BBLogLibraryCore;
-    using Custom;
     using FBEditorCore;
-    using FBEditorCore.Properties;
     using FBMediaInfoCore;
     using FBRecorderCore;
-    using FBRecorderCore.Custom;
-    using FBSettings;
     using FBStyleNew;
     using FBThirdPartyToolkit.MahApps;
     using FBTypesCore;
@@ -17,7 +12,6 @@ namespace FBRecorderUI {
     using MaterialDesignThemes.Wpf;
     using Microsoft.WindowsAPICodePack.Dialogs;
     using Microsoft.Win32;
-    using FBSettings.Custom;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -140,14 +134,14 @@ namespace FBRecorderUI {
                     // window back so its size fits within the monitor extent, then raises it to at
                     // least the monitor origin. The Max step runs last, so the origin wins if both
                     // limits conflict.
-                    app.commonSettings.VideosWindowRect.X = Math.Min(app.commonSettings.VideosWindowRect.X, monitorRect.Width - app.commonSettings.VideosWindowRect.Width);
-                    app.commonSettings.VideosWindowRect.Y = Math.Min(app.commonSettings.VideosWindowRect.Y, monitorRect.Height - app.commonSettings.VideosWindowRect.Height);
+                    app.commonSettings.VideosWindowRect.X = Math.Min(app.commonSettings.VideosWindowRect.X, monitorRect.Right - app.commonSettings.VideosWindowRect.Width);
+                    app.commonSettings.VideosWindowRect.Y = Math.Min(app.commonSettings.VideosWindowRect.Y, monitorRect.Bottom - app.commonSettings.VideosWindowRect.Height);
 
                     app.commonSettings.VideosWindowRect.X = Math.Max(app.commonSettings.VideosWindowRect.X, monitorRect.X);
                     app.commonSettings.VideosWindowRect.Y = Math.Max(app.commonSettings.VideosWindowRect.Y, monitorRect.Y);
                 }
                 else {
-                    BBLog.Info("Size is zero in settings, position to center");
+                    BBLog.Info("Position outside monitor, position to center");
                     // If the saved top-left is off this monitor, for example on a disconnected
                     // display, the already clamped size is centred on the current monitor instead.
                     app.commonSettings.VideosWindowRect.X = monitorRect.X + ((monitorRect.Width - app.commonSettings.VideosWindowRect.Width) / 2);
@@ -731,7 +725,7 @@ namespace FBRecorderUI {
                 catch(Exception ex) {
                     BBLog.Exception(ex);
                     BBDialog.Show(
-                        "Exception: " + ex.Message + " (see loogs for details)",
+                        "Exception: " + ex.Message + " (see logs for details)",
                         "Import video",
                         BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
                 }
