@@ -490,9 +490,11 @@ namespace FBRecorderUI
 
             try
             {
-                // Only the top level of the save folder is watched. If the path is missing or
-                // invalid, the constructor throws; the exception is only logged, and fileWatcher
-                // then stays null, so deletions go unnoticed.
+                // Only the top level of the save folder is watched; a missing folder is made
+                // first, since the recorder needs it too. If the path is invalid, this throws; the
+                // exception is only logged, and fileWatcher then stays null, so deletions go
+                // unnoticed.
+                Directory.CreateDirectory(app.recorderSettings.SavePath);
                 fileWatcher = new FileSystemWatcher(app.recorderSettings.SavePath, "*.*");
                 fileWatcher.IncludeSubdirectories = false;
 
