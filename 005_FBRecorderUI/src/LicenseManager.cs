@@ -120,11 +120,11 @@ namespace FBRecorderUI
                     if (l[k] == "####" && k + 1 < l.Count && l[k + 1].Length > 0)
                         i = k + 1;
                     // A "####" line that is last or followed by an empty line marks where the body
-                    // ends. If no markers narrow the range (j <= i), the whole input is kept.
+                    // ends. If no markers narrow the range (j < i), the whole input is kept.
                     if (l[k] == "####" && (k + 1 == l.Count || l[k + 1].Length == 0))
                         j = k - 1;
                 }
-                if (j > i)
+                if (j >= i)
                 {
                     base64str = "";
                     for (int k = i; k <= j; k++)

@@ -80,7 +80,7 @@ namespace FBRecorder.Tests
         public void AnOfflineLicenceWithoutAVendorSignatureIsInvalid()
         {
             var json = JsonConvert.SerializeObject(ForgedLicence());
-            var file = "Licence file\r\n####\r\n" + Convert.ToBase64String(Encoding.Unicode.GetBytes(json), Base64FormattingOptions.InsertLineBreaks) + "\r\n####\r\n";
+            var file = "Licence file\r\n####\r\n" + Convert.ToBase64String(Encoding.Unicode.GetBytes(json)) + "\r\n####\r\n";
             RegSysLicenceStatus status;
             LicenceData data;
             ExtraLicenceDetails extra;
