@@ -1,9 +1,11 @@
 // Stand-in for the native engine's movie editor: saves a part of a recording, with images laid
 // over it for a time (the subtitles), into a new file, or as a GIF of a given height and rate.
-// The saved video is the stand-in's own container (AviFile.cs) under the extension the caller
-// chose; encoders are not used, as the frames stay uncompressed.
+// A video saved as .avi is the stand-in's own container (AviFile.cs), its frames uncompressed;
+// for any other extension (.mp4, .wmv, .mkv) that AVI is written to a temporary file and handed
+// on to ffmpeg (FfmpegFile.cs), which writes the container the extension names.
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace FBEngine
 {
@@ -28,6 +30,18 @@ namespace FBEngine
         /// </summary>
         public static bool SaveMovie(string sSource, string sDestination, double dStart, double dEnd, List<EditorImage> listImages, Func<long, long, bool> pProgress)
         {
+            if (Path.GetExtension(sDestination).ToLowerInvariant() != ".avi")
+            {
+                string sTemp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".avi");
+                try
+                {
+                    return SaveMovie(sSource, sTemp, dStart, dEnd, listImages, pProgress) && Ffmpeg.Convert(sTemp, sDestination);
+                }
+                finally
+                {
+                    File.Delete(sTemp);
+                }
+            }
             AviReader r = AviReader.Open(sSource);
             if (r == null || r.listVideo.Count == 0)
                 return false;

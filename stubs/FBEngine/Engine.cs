@@ -323,16 +323,17 @@ namespace FBEngine
         #region media information
 
         /// <summary>
-        /// Returns null for a file that cannot be parsed, or when the callback cancels.
+        /// Returns null for a file that cannot be parsed, or when the callback cancels. A file that
+        /// is not the stand-in's AVI is read by ffprobe.
         /// </summary>
         public static TMediaInformation* MediaInfoOpen(string sFile, TOpenMediaProgressorCallbackProxy* pCallback)
         {
-            AviReader r = AviReader.Open(sFile);
-            if (r == null)
+            object pState = (object)AviReader.Open(sFile) ?? Ffmpeg.Probe(sFile, true);
+            if (pState == null)
                 return null;
             if (pCallback != null && pCallback->proc != null && ((delegate* unmanaged[Stdcall]<long, long, int>)pCallback->proc)(1, 1) == 0)
                 return null;
-            return (TMediaInformation*)NativeHandle.Alloc(r);
+            return (TMediaInformation*)NativeHandle.Alloc(pState);
         }
 
         public static void MediaInfoClose(TMediaInformation* p)
@@ -343,6 +344,8 @@ namespace FBEngine
         public static MediaTrack[] MediaInfoVideoTracks(TMediaInformation* p)
         {
             AviReader r = NativeHandle.Get<AviReader>(p);
+            if (r == null)
+                return NativeHandle.Get<ProbedMedia>(p).listVideo.ToArray();
             MediaTrack[] arr = new MediaTrack[r.listVideo.Count];
             for (int i = 0; i < arr.Length; i++)
                 arr[i] = new MediaTrack { Width = r.listVideo[i].Width, Height = r.listVideo[i].Height, FPS = r.listVideo[i].FPS, FramesCount = r.FramesCount(i), Duration = r.VideoDuration(i) };
@@ -352,6 +355,8 @@ namespace FBEngine
         public static MediaTrack[] MediaInfoAudioTracks(TMediaInformation* p)
         {
             AviReader r = NativeHandle.Get<AviReader>(p);
+            if (r == null)
+                return NativeHandle.Get<ProbedMedia>(p).listAudio.ToArray();
             MediaTrack[] arr = new MediaTrack[r.listAudio.Count];
             for (int i = 0; i < arr.Length; i++)
             {
@@ -365,13 +370,15 @@ namespace FBEngine
 
         /// <summary>
         /// Decodes frame floor(seconds * fps) of a video track as top-down BGRA; null when the file,
-        /// track or frame does not exist.
+        /// track or frame does not exist. A file that is not the stand-in's AVI is decoded by ffmpeg.
         /// </summary>
         public static byte[] GetVideoFrame(string sFile, int i32Track, float fSeconds, out int i32Width, out int i32Height)
         {
             i32Width = i32Height = 0;
             AviReader r = AviReader.Open(sFile);
-            if (r == null || i32Track < 0 || i32Track >= r.listVideo.Count)
+            if (r == null)
+                return Ffmpeg.GetVideoFrame(sFile, i32Track, fSeconds, out i32Width, out i32Height);
+            if (i32Track < 0 || i32Track >= r.listVideo.Count)
                 return null;
             int i32Frame = (int)Math.Floor(fSeconds * r.listVideo[i32Track].FPS);
             if (i32Frame < 0 || i32Frame >= r.listVideoChunks[i32Track].Count)

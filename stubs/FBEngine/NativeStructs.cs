@@ -32,7 +32,7 @@ namespace FBMediaInfo
 
         public static bool IsMediaInformationActive(BBMedia.TMediaInformation* p)
         {
-            return FBEngine.NativeHandle.Get<FBEngine.AviReader>(p) != null;
+            return FBEngine.NativeHandle.Get<object>(p) != null;
         }
     }
 }

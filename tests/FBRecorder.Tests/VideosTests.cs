@@ -71,8 +71,9 @@ namespace FBRecorder.Tests
         {
             var editor = new TFBEditorCore();
             Assert.True(editor.Open(source));
-            var path = Path.Combine(folder, "part.mkv");
+            var path = Path.Combine(folder, "part.mp4");
             Assert.True(editor.SaveMovie(path, null, 0.5, 1.5, false, null));
+            Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(path), 4, 4));
             using (var info = TFBMediaInformationCore.ReadMediaInformation(path, null))
             {
                 Assert.Equal(10, info.VideoTracks[0].i64FramesCount);
