@@ -2,7 +2,9 @@
 // over it for a time (the subtitles), into a new file, or as a GIF of a given height and rate.
 // A video saved as .avi is the stand-in's own container (AviFile.cs), its frames uncompressed;
 // for any other extension (.mp4, .wmv, .mkv) that AVI is written to a temporary file and handed
-// on to ffmpeg (FfmpegFile.cs), which writes the container the extension names.
+// on to ffmpeg (FfmpegFile.cs), which writes the container the extension names. A source that is
+// not the stand-in's AVI (a video imported from another program) is first decoded by ffmpeg into
+// a temporary AVI.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,7 +45,19 @@ namespace FBEngine
                 }
             }
             AviReader r = AviReader.Open(sSource);
-            if (r == null || r.listVideo.Count == 0)
+            if (r == null)
+            {
+                string sTemp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".avi");
+                try
+                {
+                    return Ffmpeg.ToAvi(sSource, sTemp) && SaveMovie(sTemp, sDestination, dStart, dEnd, listImages, pProgress);
+                }
+                finally
+                {
+                    File.Delete(sTemp);
+                }
+            }
+            if (r.listVideo.Count == 0)
                 return false;
             AviVideoFormat v = r.listVideo[0];
             int i32First = Math.Max(0, (int)Math.Floor(dStart * v.FPS));
@@ -93,7 +107,19 @@ namespace FBEngine
         public static bool SaveGIF(string sSource, string sDestination, double dStart, double dEnd, int i32Height, double dFPS, List<EditorImage> listImages, Func<long, long, bool> pProgress)
         {
             AviReader r = AviReader.Open(sSource);
-            if (r == null || r.listVideo.Count == 0 || i32Height <= 0)
+            if (r == null)
+            {
+                string sTemp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".avi");
+                try
+                {
+                    return Ffmpeg.ToAvi(sSource, sTemp) && SaveGIF(sTemp, sDestination, dStart, dEnd, i32Height, dFPS, listImages, pProgress);
+                }
+                finally
+                {
+                    File.Delete(sTemp);
+                }
+            }
+            if (r.listVideo.Count == 0 || i32Height <= 0)
                 return false;
             AviVideoFormat v = r.listVideo[0];
             if (dFPS <= 0)

@@ -35,6 +35,46 @@ namespace FBEngine
         }
 
         /// <summary>
+        /// Decodes sSource into the stand-in's AVI sDestination: its first video track as BGRA
+        /// frames at the rate ffprobe gives (kept to thousandths), its first audio track as 16-bit
+        /// PCM in one-second chunks.
+        /// </summary>
+        public static bool ToAvi(string sSource, string sDestination)
+        {
+            ProbedMedia m = Probe(sSource, false);
+            if (m == null || m.listVideo.Count == 0)
+                return false;
+            AviVideoFormat v = new AviVideoFormat { Width = m.listVideo[0].Width, Height = m.listVideo[0].Height, FpsNum = (int)Math.Round(m.listVideo[0].FPS * 1000), FpsDen = 1000 };
+            List<AviAudioFormat> listAudio = new List<AviAudioFormat>();
+            byte[] arrPCM = null;
+            if (m.listAudio.Count > 0)
+            {
+                listAudio.Add(new AviAudioFormat { SampleRate = m.listAudio[0].SampleRate, Channels = m.listAudio[0].Channels });
+                arrPCM = Run("ffmpeg", string.Format("-v error -nostdin -i {0} -map 0:a:0 -f s16le -ar {1} -ac {2} -", Quote(sSource), listAudio[0].SampleRate, listAudio[0].Channels));
+                if (arrPCM == null)
+                    return false;
+            }
+            using (AviWriter w = new AviWriter(sDestination, new List<AviVideoFormat> { v }, listAudio))
+            {
+                if (Run("ffmpeg", string.Format("-v error -nostdin -i {0} -map 0:v:0 -r {1}/{2} -f rawvideo -pix_fmt bgra -", Quote(sSource), v.FpsNum, v.FpsDen), s =>
+                {
+                    BinaryReader br = new BinaryReader(s);
+                    byte[] arrBGRA;
+                    while ((arrBGRA = br.ReadBytes(v.Width * v.Height * 4)).Length == v.Width * v.Height * 4)
+                        w.WriteVideoFrame(0, arrBGRA);
+                }) == null)
+                    return false;
+                for (int i = 0; arrPCM != null && i < arrPCM.Length; i += 2 * listAudio[0].SampleRate * listAudio[0].Channels)
+                {
+                    short[] arrSamples = new short[Math.Min(listAudio[0].SampleRate * listAudio[0].Channels, (arrPCM.Length - i) / 2)];
+                    Buffer.BlockCopy(arrPCM, i, arrSamples, 0, arrSamples.Length * 2);
+                    w.WriteAudio(0, arrSamples);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Null for a file ffprobe cannot read. A video track lasts its frames over its rate; the
         /// frames are counted only with bCountFrames, as that reads the whole file.
         /// </summary>
@@ -97,15 +137,19 @@ namespace FBEngine
         }
 
         /// <summary>
-        /// What the program wrote to its standard output; null when it failed.
+        /// What the program wrote to its standard output; null when it failed. With pReadOutput
+        /// the output goes to it instead (and an empty array stands for success).
         /// </summary>
-        private static byte[] Run(string sProgram, string sArguments)
+        private static byte[] Run(string sProgram, string sArguments, Action<Stream> pReadOutput = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo(sProgram, sArguments) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             using (Process p = Process.Start(psi))
             using (MemoryStream ms = new MemoryStream())
             {
-                p.StandardOutput.BaseStream.CopyTo(ms);
+                if (pReadOutput != null)
+                    pReadOutput(p.StandardOutput.BaseStream);
+                else
+                    p.StandardOutput.BaseStream.CopyTo(ms);
                 p.WaitForExit();
                 return p.ExitCode == 0 ? ms.ToArray() : null;
             }

@@ -82,6 +82,16 @@ namespace FBRecorder.Tests
                 Assert.Equal(48, info.VideoTracks[0].i32Height);
                 Assert.Equal(1.0, info.AudioTracks[0].dDurationSec, 6);
             }
+            // a video of another container is exported too
+            Assert.True(editor.Open(path));
+            var again = Path.Combine(folder, "again.avi");
+            Assert.True(editor.SaveMovie(again, null, 0, 1, false, null));
+            using (var info = TFBMediaInformationCore.ReadMediaInformation(again, null))
+            {
+                Assert.Equal(10, info.VideoTracks[0].i64FramesCount);
+                Assert.Equal(64, info.VideoTracks[0].i32Width);
+                Assert.Equal(1.0, info.AudioTracks[0].dDurationSec, 6);
+            }
         }
 
         [Fact]
