@@ -369,6 +369,43 @@ namespace FBEngine
         }
 
         /// <summary>
+        /// The peaks (0..1, over all channels) of an audio track's samples, one per dEverySec
+        /// seconds, as the recorder writes a waveform (a shorter last part gives none); null when
+        /// the track does not exist. A file that is not the stand-in's AVI is decoded by ffmpeg.
+        /// </summary>
+        public static float[] MediaInfoAudioPeaks(TMediaInformation* p, int i32Track, double dEverySec)
+        {
+            AviReader r = NativeHandle.Get<AviReader>(p);
+            ProbedMedia m = NativeHandle.Get<ProbedMedia>(p);
+            if (i32Track < 0 || i32Track >= (r != null ? r.listAudio.Count : m.listAudio.Count))
+                return null;
+            int i32SampleRate = r != null ? r.listAudio[i32Track].SampleRate : m.listAudio[i32Track].SampleRate;
+            int i32Channels = r != null ? r.listAudio[i32Track].Channels : m.listAudio[i32Track].Channels;
+            List<float> listPeaks = new List<float>();
+            long i64Window = (long)(dEverySec * i32SampleRate) * i32Channels;
+            long i64Count = 0;
+            float fPeak = 0;
+            Action<short[]> pCollect = arrSamples =>
+            {
+                foreach (short v in arrSamples)
+                {
+                    fPeak = Math.Max(fPeak, Math.Min(1f, Math.Abs(v / (float)short.MaxValue)));
+                    if (++i64Count >= i64Window)
+                    {
+                        listPeaks.Add(fPeak);
+                        fPeak = 0;
+                        i64Count = 0;
+                    }
+                }
+            };
+            if (r == null)
+                return Ffmpeg.ReadAudio(m.sPath, i32Track, i32SampleRate, i32Channels, pCollect) ? listPeaks.ToArray() : null;
+            for (int c = 0; c < r.listAudioChunks[i32Track].Count; c++)
+                pCollect(r.ReadAudio(i32Track, c));
+            return listPeaks.ToArray();
+        }
+
+        /// <summary>
         /// Decodes frame floor(seconds * fps) of a video track as top-down BGRA; null when the file,
         /// track or frame does not exist. A file that is not the stand-in's AVI is decoded by ffmpeg.
         /// </summary>

@@ -16,6 +16,7 @@ namespace FBEngine
     /// </summary>
     public class ProbedMedia
     {
+        public string sPath;
         public List<MediaTrack> listVideo = new List<MediaTrack>();
         public List<MediaTrack> listAudio = new List<MediaTrack>();
         public List<double> listVideoStart = new List<double>();
@@ -96,7 +97,7 @@ namespace FBEngine
                 else if (s.Contains("=") && dict != null)
                     dict[s.Substring(0, s.IndexOf('='))] = s.Substring(s.IndexOf('=') + 1);
             }
-            ProbedMedia m = new ProbedMedia();
+            ProbedMedia m = new ProbedMedia { sPath = sPath };
             foreach (Dictionary<string, string> d in listStreams)
             {
                 if (d["codec_type"] == "video")
@@ -134,6 +135,25 @@ namespace FBEngine
             i32Width = v.Width;
             i32Height = v.Height;
             return arrBGRA;
+        }
+
+        /// <summary>
+        /// Decodes an audio track as 16-bit PCM at the given rate and channels, handing the samples
+        /// on in parts; false when ffmpeg fails.
+        /// </summary>
+        public static bool ReadAudio(string sPath, int i32Track, int i32SampleRate, int i32Channels, Action<short[]> pRead)
+        {
+            return Run("ffmpeg", string.Format("-v error -nostdin -i {0} -map 0:a:{1} -f s16le -ar {2} -ac {3} -", Quote(sPath), i32Track, i32SampleRate, i32Channels), s =>
+            {
+                BinaryReader br = new BinaryReader(s);
+                byte[] arrPCM;
+                while ((arrPCM = br.ReadBytes(65536)).Length > 0)
+                {
+                    short[] arrSamples = new short[arrPCM.Length / 2];
+                    Buffer.BlockCopy(arrPCM, 0, arrSamples, 0, arrSamples.Length * 2);
+                    pRead(arrSamples);
+                }
+            }) != null;
         }
 
         /// <summary>

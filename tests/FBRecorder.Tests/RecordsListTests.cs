@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Threading;
+using FBMediaInfoCore;
+using FBRecorderCore;
+using FBTypesCore;
 using FBUtils;
 using Xunit;
 
@@ -100,6 +104,41 @@ namespace FBRecorder.Tests
             Assert.False(rec.RenameFile("Other"));
             Assert.Equal(Path.Combine(folder, "videos", "Renamed.avi"), rec.Path);
             Assert.Equal("video Other", File.ReadAllText(other.Path));
+        }
+
+        [Fact]
+        public void WaveDataOfARecordingFollowsItsTone()
+        {
+            var rec = new FBRecordInfo { Path = Path.Combine(folder, "videos", "Tone.avi") };
+            using (var globalData = new TFBGlobalDataCore())
+            using (var recorder = new TFBRecorderCore(globalData))
+            {
+                var s = new TFBRecorderSettingsCore();
+                s.bRecordScreen = true;
+                s.sRecordingFilename = rec.Path;
+                s.i32RegionRight = 32;
+                s.i32RegionBottom = 32;
+                s.FBVideoEncoderParametersCore.tFPS = new Tuple<long, long>(10, 1);
+                s.FBVideoEncoderParametersCore.EncoderInfo = TFBVideoEncoderParametersCore.EnumerateH264Encoders(false)[0];
+                s.FBRecorderAudioSettingsCore.FBAudioEncoderParametersCore.EncoderInfo = TFBAudioEncoderParametersCore.EnumerateAACEncoders()[0];
+                s.FBRecorderAudioSettingsCore.vecFBRecorderAudioDevices.Add(new TFBAudioDeviceDescriptionCore { sDeviceId = "mic" });
+                Assert.True(recorder.InitRecording(s));
+                Assert.True(recorder.StartRecording());
+                Thread.Sleep(1000);
+                recorder.StopRecording();
+            }
+
+            rec.CreateWaveDataFromFile();
+
+            double duration;
+            using (var info = TFBMediaInformationCore.ReadMediaInformation(rec.Path, null))
+                duration = info.AudioTracks[0].dDurationSec;
+            var data = File.ReadAllBytes(FBRecordInfo.GetWaveFormFilePath(0, rec.Path));
+            var peaks = new float[data.Length / sizeof(float)];
+            Buffer.BlockCopy(data, 0, peaks, 0, data.Length);
+            Assert.InRange(peaks.Length, (int)(duration / FBRecordInfo.WaveFormFileRatio) - 1, (int)(duration / FBRecordInfo.WaveFormFileRatio));
+            // The stand-in's microphone is a sine of amplitude 0.1.
+            Assert.All(peaks, p => Assert.InRange(p, 0.09f, 0.11f));
         }
 
         [Fact]

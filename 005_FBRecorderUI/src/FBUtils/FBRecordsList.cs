@@ -123,8 +123,7 @@ namespace FBUtils
 
         /// <summary>
         /// Writes the wave data files (one float peak per WaveFormFileRatio seconds, as the
-        /// recording writes them) of the audio tracks that have none. The engine reads no samples
-        /// of a finished file, so such a file holds a flat wave of the track's length.
+        /// recording writes them) of the audio tracks that have none, from the file's samples.
         /// </summary>
         public void CreateWaveDataFromFile()
         {
@@ -140,7 +139,14 @@ namespace FBUtils
                     {
                         var wavePath = GetWaveFormFilePath(i, Path);
                         if (!File.Exists(wavePath))
-                            File.WriteAllBytes(wavePath, new byte[sizeof(float) * (int)Math.Ceiling(info.AudioTracks[i].dDurationSec / WaveFormFileRatio)]);
+                        {
+                            var peaks = info.GetAudioPeaks(i, WaveFormFileRatio);
+                            if (peaks == null)
+                                continue;
+                            var data = new byte[sizeof(float) * peaks.Length];
+                            Buffer.BlockCopy(peaks, 0, data, 0, data.Length);
+                            File.WriteAllBytes(wavePath, data);
+                        }
                     }
                 }
             }

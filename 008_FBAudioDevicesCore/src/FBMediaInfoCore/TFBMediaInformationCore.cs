@@ -85,6 +85,23 @@ namespace FBMediaInfoCore
             return pFrame;
         }
 
+        /// <summary>
+        /// The peaks (0..1) of an audio track, one per tEverySec seconds of its samples, as a
+        /// recording writes its waveform; null when the track does not exist or cannot be read.
+        /// </summary>
+        public unsafe float[] GetAudioPeaks(int i32Track, double tEverySec)
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+            float[] arrPeaks = FBEngine.Engine.MediaInfoAudioPeaks(this.pMediaInformation, i32Track, tEverySec);
+            if (arrPeaks == null)
+            {
+                BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, no peaks");
+                return null;
+            }
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+            return arrPeaks;
+        }
+
         private static TMediaTrackInfoCore[] ToTracks(FBEngine.MediaTrack[] arrTracks)
         {
             TMediaTrackInfoCore[] arrResult = new TMediaTrackInfoCore[arrTracks.Length];
