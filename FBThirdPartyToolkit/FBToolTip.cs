@@ -14,17 +14,12 @@ namespace FBThirdPartyToolkit
     }
 
     /// <summary>
-    /// The attached ArrowPlacement that a tool tip template reads to draw its arrow.
+    /// The attached ArrowPlacement that the tool tip style sets on a tool tip box.
     /// </summary>
     public static class FBToolTip
     {
         public static readonly DependencyProperty ArrowPlacementProperty = DependencyProperty.RegisterAttached("ArrowPlacement", typeof(FBToolTipArrowPlacement), typeof(FBToolTip),
             new FrameworkPropertyMetadata(FBToolTipArrowPlacement.BottomLeft, FrameworkPropertyMetadataOptions.Inherits));
-
-        public static FBToolTipArrowPlacement GetArrowPlacement(DependencyObject element)
-        {
-            return (FBToolTipArrowPlacement)element.GetValue(ArrowPlacementProperty);
-        }
 
         public static void SetArrowPlacement(DependencyObject element, FBToolTipArrowPlacement value)
         {

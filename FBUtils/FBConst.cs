@@ -36,7 +36,6 @@ namespace FBUtils
         public static readonly string UpdateUrl = ServerUrl + "/update";
         public static readonly string HelpUrl = ServerUrl + "/help";
         public static readonly string PrimeUrl = ServerUrl + "/prime";
-        public static readonly string AccountUrl = PrimeUrl + "/account";
 
         public static string HelpUrlLang(string lang)
         {

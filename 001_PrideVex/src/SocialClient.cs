@@ -8,11 +8,6 @@ namespace PrideVex.Social
     /// </summary>
     public abstract class SocialClient : IDisposable
     {
-        public enum UpdateType
-        {
-            AccessToken
-        }
-
         public event EventHandler<AuthUpdateEventArgs> AuthUpdateEvent;
 
         protected string clientId;

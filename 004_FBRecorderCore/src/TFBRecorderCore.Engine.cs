@@ -45,11 +45,6 @@ namespace FBRecorderCore
             return (TMklDnnBackgroundRemovalCPUTypeCore)FBEngine.Engine.TestMklDnnBackgroundRemovalCPUType();
         }
 
-        public bool HasVideoEncoder
-        {
-            get { return TFBVideoEncoderParametersCore.EnumerateH264Encoders(false).Any(x => x.FBVideoEncoderType != TFBVideoEncoderTypeCore.None); }
-        }
-
         public bool IsRecording()
         {
             return this.Recorder.bRecording;

@@ -70,7 +70,6 @@ namespace FBRecorderUI
         }
 
         internal LicenceData LicenseDetails { get; private set; }
-        internal ExtraLicenceDetails ExtraLicenseDetails { get; private set; }
         internal RegSysLicenceStatus LicenseStatus { get; private set; } = RegSysLicenceStatus.Unknown;
 
         /// <summary>
@@ -104,7 +103,6 @@ namespace FBRecorderUI
             RegSysLicenceStatus status;
             CDSLicense.VerifyLicense(licenseData, out status);
             LicenseDetails = licenseData;
-            ExtraLicenseDetails = extraDetails;
             LicenseStatus = status;
 
             if (save)

@@ -248,7 +248,7 @@ namespace FBRecorderUI
               {
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                  // StartRecording is only attempted when initialisation returned Ok, because of
+                  // StartRecording is only attempted when initialisation returned Success, because of
                   // the short-circuit.
                   if (t.Result == InitRecorderResult.Success && StartRecording())
                   {
