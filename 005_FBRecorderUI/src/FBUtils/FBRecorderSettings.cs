@@ -39,6 +39,11 @@ namespace FBUtils
     /// </summary>
     public class FBRecorderSettings
     {
+        /// <summary>
+        /// False when a stored file exists but could not be read, so Save(true) leaves it alone.
+        /// </summary>
+        bool loaded = true;
+
         const string FileName = "FBRecorderSettings.json";
         const string BackgroundsFolder = "Backgrounds";
 
@@ -121,6 +126,7 @@ namespace FBUtils
             catch (Exception ex)
             {
                 BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+                settings = new FBRecorderSettings { loaded = false };
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -128,27 +134,24 @@ namespace FBUtils
         }
 
         /// <summary>
-        /// With checkLoad the written file is read back, and the previous file is kept when it
-        /// does not load.
+        /// Writes the file. With checkLoad, a stored file that Load could not read is kept.
         /// </summary>
         public void Save(bool checkLoad)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, checkLoad: {0}", checkLoad);
 
+            if (checkLoad && !loaded)
+            {
+                BBLog.Warning(MethodBase.GetCurrentMethod(), "Exit, not loaded");
+                return;
+            }
+
             string path = FBSettings.GetPath(FileName);
-            string json = JsonConvert.SerializeObject(this, Formatting.Indented);
 
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path + ".tmp", json);
-
-                if (checkLoad)
-                    JsonConvert.DeserializeObject<FBRecorderSettings>(File.ReadAllText(path + ".tmp"));
-
-                if (File.Exists(path))
-                    File.Delete(path);
-                File.Move(path + ".tmp", path);
+                File.WriteAllText(path, JsonConvert.SerializeObject(this, Formatting.Indented));
             }
             catch (Exception ex)
             {

@@ -200,6 +200,11 @@ namespace FBUtils
     /// </summary>
     public class FBRecordsList
     {
+        /// <summary>
+        /// False when a stored file exists but could not be read, so Save(true) leaves it alone.
+        /// </summary>
+        bool loaded = true;
+
         const string FileName = "FBRecordsList.json";
 
         public List<FBRecordInfo> Files = new List<FBRecordInfo>();
@@ -219,6 +224,7 @@ namespace FBUtils
             catch (Exception ex)
             {
                 BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+                list = new FBRecordsList { loaded = false };
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -226,26 +232,24 @@ namespace FBUtils
         }
 
         /// <summary>
-        /// With checkLoad the written file is read back, and the previous file is kept when it
-        /// does not load.
+        /// Writes the file. With checkLoad, a stored file that Load could not read is kept.
         /// </summary>
         public void Save(bool checkLoad = true)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, checkLoad: {0}", checkLoad);
+
+            if (checkLoad && !loaded)
+            {
+                BBLog.Warning(MethodBase.GetCurrentMethod(), "Exit, not loaded");
+                return;
+            }
 
             string path = FBSettings.GetPath(FileName);
 
             try
             {
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-                File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(this, Formatting.Indented));
-
-                if (checkLoad)
-                    JsonConvert.DeserializeObject<FBRecordsList>(File.ReadAllText(path + ".tmp"));
-
-                if (File.Exists(path))
-                    File.Delete(path);
-                File.Move(path + ".tmp", path);
+                File.WriteAllText(path, JsonConvert.SerializeObject(this, Formatting.Indented));
             }
             catch (Exception ex)
             {

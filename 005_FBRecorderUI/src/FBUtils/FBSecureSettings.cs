@@ -23,6 +23,11 @@ namespace FBUtils
     /// </summary>
     public class FBSecureSettings
     {
+        /// <summary>
+        /// False when a stored file exists but could not be read, so Save(true) leaves it alone.
+        /// </summary>
+        bool loaded = true;
+
         const string FileName = "FBSecureSettings.dat";
 
         public FBAuthToken DropboxAuth;
@@ -59,6 +64,7 @@ namespace FBUtils
             catch (Exception ex)
             {
                 BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+                settings = new FBSecureSettings { loaded = false };
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -66,12 +72,17 @@ namespace FBUtils
         }
 
         /// <summary>
-        /// With checkLoad the written file is decrypted again, and the previous file is kept when
-        /// it does not load.
+        /// Writes the file. With checkLoad, a stored file that Load could not read is kept.
         /// </summary>
         public void Save(string key, bool checkLoad = false)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, checkLoad: {0}", checkLoad);
+
+            if (checkLoad && !loaded)
+            {
+                BBLog.Warning(MethodBase.GetCurrentMethod(), "Exit, not loaded");
+                return;
+            }
 
             string path = FBSettings.GetPath(FileName);
 
@@ -83,16 +94,7 @@ namespace FBUtils
                     data = encryptor.TransformFinalBlock(data, 0, data.Length);
 
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllBytes(path + ".tmp", data);
-
-                if (checkLoad)
-                    using (var aes = CreateAes(key))
-                    using (var decryptor = aes.CreateDecryptor())
-                        JsonConvert.DeserializeObject<FBSecureSettings>(Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length)));
-
-                if (File.Exists(path))
-                    File.Delete(path);
-                File.Move(path + ".tmp", path);
+                File.WriteAllBytes(path, data);
             }
             catch (Exception ex)
             {
