@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -28,7 +29,7 @@ namespace BBLogLibraryCore
 
     /// <summary>
     /// Order of the report period list in the settings dialog; LogsOnly sends the logs of the last
-    /// two sessions without a dialog.
+    /// session of each program without a dialog.
     /// </summary>
     public enum BBLogCollect
     {
@@ -96,8 +97,8 @@ namespace BBLogLibraryCore
         }
 
         /// <summary>
-        /// The log files that a report of each BBLogCollect period takes: the last two sessions,
-        /// or the sessions of the last one, two or five days.
+        /// The log files that a report of each BBLogCollect period takes: the last session of each
+        /// program that writes into the log folder, or the sessions of the last one, two or five days.
         /// </summary>
         public static string[] GetLogFilesForCollect(string path, BBLogCollect collect)
         {
@@ -107,8 +108,9 @@ namespace BBLogLibraryCore
             var files = new DirectoryInfo(path).GetFiles("*.log").OrderByDescending(x => x.LastWriteTimeUtc).ToArray();
             int days = collect == BBLogCollect.OneDay ? 1 : collect == BBLogCollect.TwoDays ? 2 : collect == BBLogCollect.FiveDays ? 5 : 0;
 
+            // A log is named yyyyMMdd_HHmmss_program_pid.log; each program gives its last session.
             if (days == 0)
-                return files.Take(2).Select(x => x.FullName).ToArray();
+                return files.GroupBy(x => Regex.Replace(x.Name, @"^\d{8}_\d{6}_|_\d+\.log$", "")).Select(x => x.First().FullName).ToArray();
 
             return files.Where(x => x.LastWriteTimeUtc >= DateTime.UtcNow.AddDays(-days)).Select(x => x.FullName).ToArray();
         }

@@ -157,13 +157,23 @@ namespace FBEngine
         }
 
         /// <summary>
-        /// What the program wrote to its standard output; null when it failed. With pReadOutput
+        /// What the program wrote to its standard output; null when it failed or could not start. With pReadOutput
         /// the output goes to it instead (and an empty array stands for success).
         /// </summary>
         private static byte[] Run(string sProgram, string sArguments, Action<Stream> pReadOutput = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo(sProgram, sArguments) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-            using (Process p = Process.Start(psi))
+            Process pProcess;
+            try
+            {
+                pProcess = Process.Start(psi);
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // The program is not on PATH.
+                return null;
+            }
+            using (Process p = pProcess)
             using (MemoryStream ms = new MemoryStream())
             {
                 if (pReadOutput != null)

@@ -120,6 +120,8 @@ namespace FBEngine
             {
                 if (bRecording)
                     return false;
+                if (bInitialized)
+                    CloseFile();
 
                 if (string.IsNullOrEmpty(s.Filename) || !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(s.Filename))))
                 {
@@ -217,6 +219,8 @@ namespace FBEngine
                 }
 
                 arrLastCameraFrames = new Frame[s.CaptureDevices.Count];
+                lock (dictBlurAreas)
+                    dictBlurAreas.Clear();
                 i64FramesWritten = 0;
                 i64SamplesWritten = 0;
                 swActive.Reset();
@@ -247,7 +251,12 @@ namespace FBEngine
             lock (this)
             {
                 if (!bRecording)
+                {
+                    // A recording that was initialised but never started releases its file.
+                    if (bInitialized)
+                        CloseFile();
                     return;
+                }
                 bStopping = true;
             }
             pThread.Join();
@@ -255,14 +264,19 @@ namespace FBEngine
             {
                 swActive.Stop();
                 WriteUpTo(swActive.Elapsed.TotalSeconds);
-                pWriter.Close();
                 WriteWaveForms();
-                if (s.WriteRecoveryInfo)
-                    File.Delete(s.Filename + ".recovery");
+                CloseFile();
                 bRecording = false;
                 bPaused = false;
-                bInitialized = false;
             }
+        }
+
+        private void CloseFile()
+        {
+            pWriter.Close();
+            if (s.WriteRecoveryInfo)
+                File.Delete(s.Filename + ".recovery");
+            bInitialized = false;
         }
 
         public bool Pause()
@@ -376,18 +390,21 @@ namespace FBEngine
                 Frame f = Frame.Screen(s.RegionLeft, s.RegionTop, s.RegionRight, s.RegionBottom, i32Width, i32Height, i64Index);
                 // Blur areas are in desktop coordinates; they are moved into the region and scaled
                 // like the frame.
+                int w = s.RegionRight - s.RegionLeft;
+                int h = s.RegionBottom - s.RegionTop;
                 lock (dictBlurAreas)
                 {
-                    int w = s.RegionRight - s.RegionLeft;
-                    int h = s.RegionBottom - s.RegionTop;
                     foreach (int[] a in dictBlurAreas.Values)
                         f.BlurRect((a[0] - s.RegionLeft) * i32Width / w, (a[1] - s.RegionTop) * i32Height / h, (a[2] - s.RegionLeft) * i32Width / w, (a[3] - s.RegionTop) * i32Height / h);
                 }
                 if (!s.TrackPerVideoCaptureDevice)
                 {
                     for (int i = 0; i < s.CaptureDevices.Count; i++)
+                        // Camera positions are in region coordinates; the camera is scaled like
+                        // the frame.
                         if (s.CaptureDevices[i].ScreenVideoTrackIndexToDrawOn == 0)
-                            f.DrawAt(arrLastCameraFrames[i], s.CaptureDevices[i].DrawAtX, s.CaptureDevices[i].DrawAtY);
+                            f.DrawAt(arrLastCameraFrames[i].Resize(Math.Max(1, arrLastCameraFrames[i].Width * i32Width / w), Math.Max(1, arrLastCameraFrames[i].Height * i32Height / h)),
+                                s.CaptureDevices[i].DrawAtX * i32Width / w, s.CaptureDevices[i].DrawAtY * i32Height / h);
                 }
                 pWriter.WriteVideoFrame(i32Stream++, f.BGRA);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BBLogLibraryCore;
 using Xunit;
 
@@ -23,18 +24,23 @@ namespace FBRecorder.Tests
         }
 
         [Fact]
-        public void SessionsAreCountedPerCollectPeriod()
+        public void SessionsAreCountedPerCollectPeriodAndEachProgramSendsItsLast()
         {
             Directory.CreateDirectory(folder);
-            AddLog("a.log", 0.1);
-            AddLog("b.log", 1.5);
-            AddLog("c.log", 3);
-            AddLog("d.log", 10);
+            AddLog("20261201_100000_FBRecorderUI_10.log", 10);
+            AddLog("20261211_100000_FBRecorderUI_20.log", 3);
+            AddLog("20261213_100000_FBRecorderChecker_30.log", 1.5);
+            AddLog("20261214_100000_FBLogServer_40.log", 0.1);
             AddLog("notes.txt", 0.1);
 
             var counts = BBLog.GetLogSessionsCountPerCollect(folder);
 
-            Assert.Equal(new[] { 2, 1, 2, 3 }, counts);
+            Assert.Equal(new[] { 3, 1, 2, 3 }, counts);
+            foreach (var collect in new[] { BBLogCollect.Current, BBLogCollect.LogsOnly })
+            {
+                var files = BBLog.GetLogFilesForCollect(folder, collect).Select(Path.GetFileName).OrderBy(x => x);
+                Assert.Equal(new[] { "20261211_100000_FBRecorderUI_20.log", "20261213_100000_FBRecorderChecker_30.log", "20261214_100000_FBLogServer_40.log" }, files);
+            }
         }
 
         [Fact]

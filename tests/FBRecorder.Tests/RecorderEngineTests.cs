@@ -128,5 +128,42 @@ namespace FBRecorder.Tests
             Assert.Equal(i64Frames, VideoTrack(sMerged).i64FramesCount);
             Assert.Equal(new List<long> { 0, 1, 2 }, listProgress);
         }
+
+        private static byte[] FirstFrame(string sFilename)
+        {
+            int i32Width, i32Height;
+            return FBEngine.Engine.GetVideoFrame(sFilename, 0, 0, out i32Width, out i32Height);
+        }
+
+        [Fact]
+        public void ARecordingReleasesItsFileAndStartsWithoutTheBlurAreasOfTheLast()
+        {
+            // The standby recording: initialised twice, never started, then the recorder goes.
+            string sStandby = Path.Combine(sFolder, "s.mp4");
+            TFBRecorderSettingsCore s = Settings(sStandby, 0, 0, 32, 32, 10);
+            s.bWriteRecoveryInfo = true;
+            using (TFBRecorderCore pStandby = new TFBRecorderCore(pFBGlobalData))
+            {
+                Assert.True(pStandby.InitRecording(s));
+                Assert.True(pStandby.InitRecording(s));
+            }
+            using (new FileStream(sStandby, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+            Assert.False(File.Exists(sStandby + ".recovery"));
+
+            // The screen pattern's blue is x, so a blurred row has one blue across the area.
+            string sFirst = Path.Combine(sFolder, "b1.mp4");
+            string sSecond = Path.Combine(sFolder, "b2.mp4");
+            Assert.True(pFBRecorder.InitRecording(Settings(sFirst, 0, 0, 32, 32, 10)));
+            Assert.True(pFBRecorder.TestAndAddAreaToBeBlurrred(0, 0, 16, 16) >= 0);
+            Assert.True(pFBRecorder.StartRecording());
+            Thread.Sleep(300);
+            pFBRecorder.StopRecording();
+            Record(Settings(sSecond, 0, 0, 32, 32, 10), 300);
+
+            Assert.Equal(FirstFrame(sFirst)[0], FirstFrame(sFirst)[8 * 4]);
+            Assert.NotEqual(FirstFrame(sSecond)[0], FirstFrame(sSecond)[8 * 4]);
+        }
     }
 }
