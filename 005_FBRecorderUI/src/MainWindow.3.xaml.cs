@@ -659,7 +659,9 @@ namespace FBRecorderUI
                             ShowMainUI(false);
                             regionFrame.SetVisible(true);
                             regionFrame.SetMode(TRegionFrameMode.Toolbox);
-                            regionFrame.ShowControlPanel(true);
+                            // A full display recorded with HideToolbarFullscreen set shows no
+                            // control panel; the tray, hotkeys and side panel still control it.
+                            regionFrame.ShowControlPanel(!app.recorderSettings.HideToolbarFullscreen || (scheduledTaskRecording != null ? scheduledTaskRecording.RecordingAreaMode : app.recorderSettings.RecordingAreaMode) != FBRecordingAreaMode.Fullscreen);
                         }
                         else
                         {
@@ -816,6 +818,7 @@ namespace FBRecorderUI
                     if (mergeSucceeded)
                     {
                         curRecordInfo = sequence[0];
+                        curRecordInfo.Status = FBRecordStatus.Saved;
                     }
                     else
                     if (CurrentSessionState == PrideVex.SessionNotification.UserUnlock)
