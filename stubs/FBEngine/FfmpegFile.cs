@@ -157,8 +157,8 @@ namespace FBEngine
         }
 
         /// <summary>
-        /// What the program wrote to its standard output; null when it failed or could not start. With pReadOutput
-        /// the output goes to it instead (and an empty array stands for success).
+        /// What the program wrote to its standard output; null when it failed or could not start.
+        /// With pReadOutput the output goes to it instead (and an empty array stands for success).
         /// </summary>
         private static byte[] Run(string sProgram, string sArguments, Action<Stream> pReadOutput = null)
         {

@@ -397,11 +397,10 @@ namespace FBEngine
                     foreach (int[] a in dictBlurAreas.Values)
                         f.BlurRect((a[0] - s.RegionLeft) * i32Width / w, (a[1] - s.RegionTop) * i32Height / h, (a[2] - s.RegionLeft) * i32Width / w, (a[3] - s.RegionTop) * i32Height / h);
                 }
+                // Camera positions are in region coordinates; the camera is scaled like the frame.
                 if (!s.TrackPerVideoCaptureDevice)
                 {
                     for (int i = 0; i < s.CaptureDevices.Count; i++)
-                        // Camera positions are in region coordinates; the camera is scaled like
-                        // the frame.
                         if (s.CaptureDevices[i].ScreenVideoTrackIndexToDrawOn == 0)
                             f.DrawAt(arrLastCameraFrames[i].Resize(Math.Max(1, arrLastCameraFrames[i].Width * i32Width / w), Math.Max(1, arrLastCameraFrames[i].Height * i32Height / h)),
                                 s.CaptureDevices[i].DrawAtX * i32Width / w, s.CaptureDevices[i].DrawAtY * i32Height / h);
