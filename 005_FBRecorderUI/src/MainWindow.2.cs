@@ -505,18 +505,18 @@ namespace FBRecorderUI
             var captureFormats = captureDevice.EnumerateFormats(captureStream).ToList();
             var captureFormatsOrigin = new TFBVideoCaptureDeviceFormatDescriptionCore[captureFormats.Count];
             captureFormats.CopyTo(captureFormatsOrigin);
-            // Sorts by height, then width, then the AM format, subtype and FPS ranks, all
-            // ascending. For each resolution the lowest-ranked variant comes first, and the
+            // Sorts by height, highest first, then by width, the AM format, subtype and FPS
+            // ranks, ascending. For each resolution the lowest-ranked variant comes first, and the
             // duplicate pass below keeps only that one.
             captureFormats.Sort(delegate (TFBVideoCaptureDeviceFormatDescriptionCore wcf1, TFBVideoCaptureDeviceFormatDescriptionCore wcf2)
             {
                 if (wcf1.Height < wcf2.Height)
                 {
-                    return -1;
+                    return 1;
                 }
                 else if (wcf1.Height > wcf2.Height)
                 {
-                    return 1;
+                    return -1;
                 }
                 else if (wcf1.Width < wcf2.Width)
                 {
@@ -582,9 +582,10 @@ namespace FBRecorderUI
                 const double prefferedRatio = 4.0 / 3;
 
                 var anotherCaptureFormatNo = -1;
-                // Scans from the smallest resolution upward, keeping the latest 4:3 match (within
-                // 0.01) and the latest other match. The break condition is checked while heights
-                // are ascending, so in practice the scan tends to end with the largest candidates.
+                // Scans from the largest resolution downward, keeping the latest 4:3 match (within
+                // 0.01) and the latest other match, and stops at the first height below the
+                // preferred one once a match is kept, so the smallest formats that still reach the
+                // preferred height win.
                 for (int i = 0; i < captureFormats.Count; i++)
                 {
                     if ((captureFormats[i].Height < preferredHeight) && ((selectedCaptureFormatIndex != -1) || (anotherCaptureFormatNo != -1)))

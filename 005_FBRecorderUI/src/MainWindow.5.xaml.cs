@@ -475,10 +475,10 @@ namespace FBRecorderUI
                     double scale = Math.Max((double)targetWidth / (double)lastWebcamBackgroundImage.PixelWidth, (double)targetHeight / (double)lastWebcamBackgroundImage.PixelHeight);
                     TransformedBitmap tb = new TransformedBitmap(lastWebcamBackgroundImage, new ScaleTransform(scale, scale));
                     // Crop the centre of the scaled bitmap to the target size. In the 1280x1280
-                    // example the crop starts at (0, 280) and is 1280x720. Math.Max keeps the
-                    // offset from going negative when rounding leaves the scaled size a pixel
-                    // short.
-                    var croppedBitmap = new CroppedBitmap(tb, new Int32Rect(Math.Max(0,(tb.PixelWidth - targetWidth) / 2), Math.Max(0, (tb.PixelHeight - targetHeight) / 2), targetWidth, targetHeight));
+                    // example the crop starts at (0, 280) and is 1280x720. When rounding leaves the
+                    // scaled size a pixel short, Math.Max keeps the offset from going negative and
+                    // Math.Min keeps the crop inside the scaled bitmap.
+                    var croppedBitmap = new CroppedBitmap(tb, new Int32Rect(Math.Max(0,(tb.PixelWidth - targetWidth) / 2), Math.Max(0, (tb.PixelHeight - targetHeight) / 2), Math.Min(targetWidth, tb.PixelWidth), Math.Min(targetHeight, tb.PixelHeight)));
 
                     // Only the slot content is replaced, so webcamBackgroundId stays the same.
                     // lastWebcamBackgroundImage keeps the unscaled source, so later resizes start

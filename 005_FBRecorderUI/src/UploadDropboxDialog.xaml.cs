@@ -444,7 +444,8 @@ namespace FBRecorderUI
             {
                 Dispatcher.Invoke(() =>
                 {
-                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested)
+                    // A connection error offers the retry stage instead of the failure box.
+                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
                     {
                         BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.Close,
                             BBMessageBoxIcon.Error);
@@ -456,7 +457,7 @@ namespace FBRecorderUI
                         {
                             stage = Stage.UploadingRetry;
                         }
-                        else
+                        else if (t.Result)
                         {
                             stage = Stage.Complete;
 
@@ -669,7 +670,7 @@ namespace FBRecorderUI
                         if (uploadSession != null && !uploadConnectionError)
                         {
                             // Leaving the loop by cancellation, with a live session, cancels that
-                            // session on the service side.
+                            // session on the service side, and the upload counts as not done.
                             bool result = uploadSession.State != VideoSessionState.None;
                             if (uploadSession.State == VideoSessionState.Completed)
                             {
@@ -680,6 +681,7 @@ namespace FBRecorderUI
                             else
                             {
                                 dropboxClient.CancelVideoUpload(uploadSession);
+                                result = false;
                             }
                             return result;
                         }

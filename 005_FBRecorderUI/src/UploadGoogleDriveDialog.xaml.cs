@@ -389,8 +389,8 @@ namespace FBRecorderUI
 				Dispatcher.Invoke(() =>
 				{
 					// A cancelled upload also returns false. The token check keeps a user close
-					// from being reported as an error.
-					if (t.Result == false && !cancellationTokenSource.IsCancellationRequested)
+					// from being reported as an error, and a connection error offers the retry stage.
+					if (t.Result == false && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
 					{
 						BBDialog.Show(Properties.Resources.Failed_uploading_video, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning);
 						this.Close();
@@ -401,7 +401,7 @@ namespace FBRecorderUI
 						{
 							stage = Stage.UploadingRetry;
 						}
-						else
+						else if (t.Result)
 						{
 							stage = Stage.Complete;
 							// Statistics are recorded only when the upload reached Complete, never
@@ -597,8 +597,9 @@ namespace FBRecorderUI
 							{
 								// Reached only when the loop stopped before Finishing, for example
 								// on cancellation. The server-side session is then abandoned
-								// explicitly.
+								// explicitly, and the upload counts as not done.
 								client.CancelVideoUploadDrive(uploadSession);
+								result = false;
 							}
 							return result;
 						}

@@ -304,8 +304,9 @@ namespace FBRecorderUI {
 
             UploadVideo(path, GetPrivacy(), clearSession).ContinueWith(t => {
                 Dispatcher.Invoke(() => {
-                    // A false result after the user cancelled is not reported as a failure.
-                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested) {
+                    // A false result after the user cancelled is not reported as a failure, and a
+                    // connection error offers the retry stage.
+                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError) {
                         string msg = Properties.Resources.Failed_uploading_video;
                         if (uploadSession != null && uploadSession.Error == VideoSessionError.NoApplicationFolderRights) {
                             // happened when onedrive api returned an error saying that we don't have the right to create
@@ -320,7 +321,7 @@ namespace FBRecorderUI {
                         // session are kept for a retry.
                         if (uploadConnectionError) {
                             stage = Stage.UploadingRetry;
-                        } else { 
+                        } else if (t.Result) { 
                             stage = Stage.Complete;
                             app.fbStats.UpdateMovieStat(new FB_UpdateMovieStatOneDriveUpload(videoEditControl.VideoItem.RecordInfo.Id), false);
                             app.fbStats.AddUsageStat(UsageStatAction.UploadOneDrive, "", 1);
@@ -498,8 +499,9 @@ namespace FBRecorderUI {
                             } else {
                                 // This is reached when the loop stopped without completing, for
                                 // example after cancellation, so the server-side session is
-                                // cancelled instead of left open.
+                                // cancelled instead of left open, and the upload counts as not done.
                                 client.CancelVideoUpload(uploadSession);
+                                uploadRes = false;
                             }
 
                             return uploadRes;

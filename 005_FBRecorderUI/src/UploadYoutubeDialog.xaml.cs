@@ -427,9 +427,9 @@ namespace FBRecorderUI
             {
                 Dispatcher.Invoke(() =>
                 {
-                    // The failure dialog appears only when the user did not cancel. A cancelled
-                    // upload falls through to the branches below.
-                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested)
+                    // The failure dialog appears only when the user did not cancel and the
+                    // connection did not fail. Those fall through to the branches below.
+                    if (!t.Result && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
                     {
                         BBDialog.Show(Properties.Resources.Failed_uploading_video, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);
                         Close();
@@ -441,7 +441,7 @@ namespace FBRecorderUI
                             stage = Stage.UploadingRetry;
 							
 						}
-						else
+						else if (t.Result)
 						{
 							stage = Stage.Complete;
 							
@@ -661,8 +661,10 @@ namespace FBRecorderUI
                             else
                             {
                                 // The loop stopped before completion, normally through
-                                // cancellation, so the partial upload is cancelled on the server.
+                                // cancellation, so the partial upload is cancelled on the server
+                                // and counts as not done.
                                 client.CancelVideoUpload(uploadSession);
+                                result = false;
                             }
 
                             return result;

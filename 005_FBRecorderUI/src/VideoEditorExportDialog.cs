@@ -144,8 +144,8 @@ namespace FBRecorderUI
                     var source = PresentationSource.FromVisual(this);
                     if (source != null)
                     {
-                        // Zoom percent is the DPI scale squared; e.g. scale 1.5 gives 225.
-                        webBrowser.Zoom((int)(Math.Pow(source.CompositionTarget.TransformToDevice.M11, 2) * 100));
+                        // Zoom percent is the DPI scale; e.g. scale 1.5 gives 150.
+                        webBrowser.Zoom((int)(source.CompositionTarget.TransformToDevice.M11 * 100));
                         zoomOnce = false;
                     }
                 }
@@ -244,9 +244,10 @@ namespace FBRecorderUI
                 elh = (int)(graphics.DpiY / 96 * 4);
             }
             var hRgn = CreateRoundRectRgn(0, 0, w, h, elw, elh);
-            SetWindowRgn(windowsFormsHostForBrowser.Handle, hRgn, true);
-            // SetWindowRgn takes ownership of the region only when it succeeds.
-            DeleteObject(hRgn);
+            // SetWindowRgn takes ownership of the region only when it succeeds, so it is deleted
+            // here only on failure.
+            if (SetWindowRgn(windowsFormsHostForBrowser.Handle, hRgn, true) == 0)
+                DeleteObject(hRgn);
         }
     }
 }

@@ -219,11 +219,11 @@ namespace FBRecorderUI {
                 newItem.New = file.New;
                 newItem.DateStr = file.CreationTime.ToString("MMM d, yyyy") + " - " + file.CreationTime.ToString("t");
                 // Duration is shown in the largest unit present. For example, 3725 s uses hh_mm_ss
-                // with 1, 2, 5, and 90 s uses mm_ss with 1, 30. ts.Hours excludes whole days, so a
-                // recording of 24 hours or more shows only the remainder hours.
+                // with 1, 2, 5, and 90 s uses mm_ss with 1, 30. The hours are the total hours, so a
+                // recording of 24 hours or more keeps its whole days.
                 TimeSpan ts = TimeSpan.FromSeconds(file.Duration);
                 if((int)ts.TotalHours >= 1) {
-                    newItem.DurationStr = string.Format(Properties.Resources.hh_mm_ss, (int)ts.Hours, (int)ts.Minutes, (int)ts.Seconds);
+                    newItem.DurationStr = string.Format(Properties.Resources.hh_mm_ss, (int)ts.TotalHours, (int)ts.Minutes, (int)ts.Seconds);
                 }
                 else if((int)ts.TotalMinutes >= 1) {
                     newItem.DurationStr = string.Format(Properties.Resources.mm_ss, (int)ts.Minutes, (int)ts.Seconds);

@@ -116,12 +116,16 @@ namespace FBRecorderUI
 				BBLog.Info(MethodInfo.GetCurrentMethod(), "curState: {0}, PreviewState: {1}", curState, PreviewState);
 				// When the requested state has already been processed, announce it on the UI
 				// thread, then sleep until a caller sets the event. Reset before WaitOne so an old
-				// signal does not wake the loop twice.
+				// signal does not wake the loop twice; a state requested since the compare sets it
+				// again, so that request is not lost.
 				if(curState==PreviewState)
 				{
+					var processedState=curState;
 					if(curState!=WebcamPreviewState.Unknown)
-						Dispatcher.BeginInvoke((Action)(() => {RaisePreviewStateChangedEvent(curState);}));
+						Dispatcher.BeginInvoke((Action)(() => {RaisePreviewStateChangedEvent(processedState);}));
 					previewEvent.Reset();
+					if(curState!=PreviewState)
+						previewEvent.Set();
 					previewEvent.WaitOne();
 				}
 
