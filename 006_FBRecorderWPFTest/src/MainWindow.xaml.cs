@@ -621,8 +621,8 @@ namespace FBRecorderWPFTest {
                 }
 
                 if (cbTrackPerVideoCaptureDevice.IsChecked == true) {
-                    //add a flip filter to the webcam
-                    if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None) {
+                    //add a flip filter to the webcam; with background removal on, SetupWebCamFilters below adds it
+                    if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None && cbRemoveBackground.IsChecked != true) {
                         foreach(TFBRecorderVideoCaptureDevice pFBVideoCaptureDeviceCore in pFBRecorderSettings.listVideoCaptureDevices) {
                             TFBVideoFilterParametersCore pFBVideoFilterParameters = new TFBVideoFilterParametersCore();
                             pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = 7; //'flip'
@@ -1414,8 +1414,10 @@ namespace FBRecorderWPFTest {
                 g.DrawImage(bitMask, new RectangleF(0, 0, iWebCamMaskWidth, iWebCamMaskHeight));
                 g.Dispose();
             }
+            bitMask.Dispose();
 
             BitmapSource pMaskBitmapSource = CreateBitmapSourceFromBitmap(bitMaskReal);
+            bitMaskReal.Dispose();
 
             iWebcamMaskID = pFBGlobalData.AddImage(pMaskBitmapSource);
         }
@@ -1487,8 +1489,10 @@ namespace FBRecorderWPFTest {
                 g.DrawImage(bitMask, new RectangleF(0, 0, imageWidth, imageWidth));
                 g.Dispose();
             }
+            bitMask.Dispose();
 
             BitmapSource pMaskBitmapSource = CreateBitmapSourceFromBitmap(bitMaskReal);
+            bitMaskReal.Dispose();
 
             return pFBGlobalData.AddImage(pMaskBitmapSource);
         }
