@@ -3,7 +3,9 @@ using System.Windows;
 namespace FBThirdPartyToolkit
 {
     /// <summary>
-    /// The corner of a tool tip box that its arrow points from, toward the target.
+    /// Where a tool tip box sits against its target and the end its arrow is at: BottomLeft (the
+    /// default) and BottomRight below the target, TopLeft above it, RightTop to its left with the
+    /// arrow on the box's right side.
     /// </summary>
     public enum FBToolTipArrowPlacement
     {

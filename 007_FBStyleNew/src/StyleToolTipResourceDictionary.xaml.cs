@@ -65,11 +65,11 @@ namespace FBStyleNew
 
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Target: {0}, vo: {1}, ho: {2}, adjust: {3}", target, vo, ho, adjust);
 
-                // Right side
+                // Above the target, then left of it (the arrow on the box's right side)
                 if (adjust.Y <= -vo + 5)
-                    placement = FBToolTipArrowPlacement.RightTop;
-                else if (adjust.X <= -ho + 5)
                     placement = FBToolTipArrowPlacement.TopLeft;
+                else if (adjust.X <= -ho + 5)
+                    placement = FBToolTipArrowPlacement.RightTop;
                 else if (target is FrameworkElement)
                 {
                     // The target's top-right corner in box coordinates; a near-zero X means the
