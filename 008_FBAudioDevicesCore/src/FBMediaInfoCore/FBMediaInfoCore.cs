@@ -89,7 +89,7 @@ namespace FBMediaInfoCore
                     // Non-null only if something threw between allocation and hand-over.
                     if (pOpenMediaProgressorCallbackProxyNew != null)
                     {
-                        FBMediaInfo.Module1.@delete((void*)pOpenMediaProgressorCallbackProxyNew, (ulong)sizeof(TOpenMediaProgressorCallbackProxy));
+                        FBMediaInfo.Module1.@delete(pOpenMediaProgressorCallbackProxyNew, (ulong)sizeof(TOpenMediaProgressorCallbackProxy));
                     }
                 }
             }
@@ -118,7 +118,7 @@ namespace FBMediaInfoCore
                 // The native block goes first and the handle last, so the delegate outlives every
                 // native pointer to it.
                 pOpenMediaProgressorCallbackProxyDelete->proc = null;
-                FBMediaInfo.Module1.@delete((void*)pOpenMediaProgressorCallbackProxyDelete, (ulong)sizeof(TOpenMediaProgressorCallbackProxy));
+                FBMediaInfo.Module1.@delete(pOpenMediaProgressorCallbackProxyDelete, (ulong)sizeof(TOpenMediaProgressorCallbackProxy));
                 this.pOpenMediaProgressorCallbackProxy = null;
             }
             // Free also resets the handle, so a second disposal does nothing.
@@ -133,7 +133,7 @@ namespace FBMediaInfoCore
         {
             if (disposing)
             {
-                DisposeUnmanaged();
+                DisposeManaged();
             }
             else
             {

@@ -31,7 +31,7 @@ namespace FBTypesCore
                 {
                     if (pStubNew != null)
                     {
-                        FBMediaInfo.Module1.@delete((void*)pStubNew, (ulong)sizeof(FBMP4Tools.TMP4ToolsProgressorCallbackStub));
+                        FBMediaInfo.Module1.@delete(pStubNew, (ulong)sizeof(FBMP4Tools.TMP4ToolsProgressorCallbackStub));
                     }
                 }
             }
@@ -57,7 +57,7 @@ namespace FBTypesCore
             if (this.pMP4ToolsProgressorCallbackStub != null)
             {
                 this.pMP4ToolsProgressorCallbackStub->proc = null;
-                FBMediaInfo.Module1.@delete((void*)this.pMP4ToolsProgressorCallbackStub, (ulong)sizeof(FBMP4Tools.TMP4ToolsProgressorCallbackStub));
+                FBMediaInfo.Module1.@delete(this.pMP4ToolsProgressorCallbackStub, (ulong)sizeof(FBMP4Tools.TMP4ToolsProgressorCallbackStub));
                 this.pMP4ToolsProgressorCallbackStub = null;
             }
             if (hProgressorEventHandle.IsAllocated)
