@@ -103,7 +103,7 @@ namespace FBRecorderUI
                     try
                     {
                         crashStatFile.Seek(0, SeekOrigin.Begin);
-                        var json = default(string);
+                        string json;
                         // leaveOpen is true so disposing the reader does not close the shared
                         // stream.
                         using (var reader = new StreamReader(crashStatFile, Encoding.UTF8, false, 4096, true))
@@ -190,7 +190,7 @@ namespace FBRecorderUI
                 lock (crashStatFile)
                 {
                     crashStatFile.Seek(0, SeekOrigin.Begin);
-                    var json = default(string);
+                    string json;
                     using (var reader = new StreamReader(crashStatFile, Encoding.UTF8, false, 4096, true))
                     {
                         json = reader.ReadToEnd();
@@ -252,7 +252,7 @@ namespace FBRecorderUI
                 {
                     crashStatFile.Seek(0, SeekOrigin.Begin);
 
-                    var json = default(string);
+                    string json;
                     using (var reader = new StreamReader(crashStatFile, Encoding.UTF8, false, 4096, true))
                     {
                         json = reader.ReadToEnd();
