@@ -419,7 +419,7 @@ namespace FBRecorderUI
         #region Main window
 
         // The main window's part of the start, the licence update and WM_FB_SHOW. Written in
-        // App.MainWindow.cs, which joins the build with MainWindow.
+        // App.MainWindow.cs.
 
         partial void CreateMainWindow();
         partial void UpdateMainWindowLicenseState();
