@@ -87,16 +87,16 @@ namespace FBRecorderUI
 
         public RegSysCommonStat(FBCommonStatBase srcObj)
         {
-            var regSysCommonStatProps = TypeDescriptor.GetProperties(srcObj);
+            var srcObjProps = TypeDescriptor.GetProperties(srcObj);
             // Matching is by name only; a same-named property of a different type makes SetValue
             // throw here. Read-only properties on this type also throw when matched.
             foreach (PropertyDescriptor regSysCommonStatProp in TypeDescriptor.GetProperties(this))
             {
-                foreach (PropertyDescriptor regSysCommonStatItem in regSysCommonStatProps)
+                foreach (PropertyDescriptor srcObjProp in srcObjProps)
                 {
-                    if (regSysCommonStatProp.Name == regSysCommonStatItem.Name)
+                    if (regSysCommonStatProp.Name == srcObjProp.Name)
                     {
-                        regSysCommonStatProp.SetValue(this, regSysCommonStatItem.GetValue(srcObj));
+                        regSysCommonStatProp.SetValue(this, srcObjProp.GetValue(srcObj));
                     }
                 }
             }
