@@ -77,7 +77,7 @@ namespace FBRecorderChecker
 
                 // Failing to take the mutex at once means the recorder holds it and is running, so
                 // watching starts; taking it means there is nothing to watch.
-                if (runningMutex.WaitOne(0, false) == false)
+                if (!runningMutex.WaitOne(0, false))
                 {
                     BBLog.StartLogger("FBLogServer.exe");
 
@@ -118,21 +118,21 @@ namespace FBRecorderChecker
 
         void Timer_Tick(object sender, EventArgs e)
         {
-            bool noErrors = false;
+            bool mutexAcquired = false;
 
             try
             {
                 // Polled once a second. Getting the mutex means the recorder no longer holds it.
                 // An abandoned mutex is still acquired by this thread, so both cases start the
                 // report.
-                noErrors = runningMutex.WaitOne(0, false);
+                mutexAcquired = runningMutex.WaitOne(0, false);
             }
             catch (AbandonedMutexException)
             {
-                noErrors = true;
+                mutexAcquired = true;
             }
 
-            if (noErrors)
+            if (mutexAcquired)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, crash detected");
 
