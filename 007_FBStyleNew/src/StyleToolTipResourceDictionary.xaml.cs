@@ -61,22 +61,22 @@ namespace FBStyleNew
                 var placement = FBToolTipArrowPlacement.BottomLeft;
                 // The box's bottom-right corner in target coordinates; a Y at or above the top
                 // edge (with offset and slack) means the box sits above the target.
-                var adjust = popupCtrl.TranslatePoint(new Point(popupCtrl.ActualWidth, popupCtrl.ActualHeight), target);
+                var corner = popupCtrl.TranslatePoint(new Point(popupCtrl.ActualWidth, popupCtrl.ActualHeight), target);
 
-                BBLog.Info(MethodInfo.GetCurrentMethod(), "Target: {0}, vo: {1}, ho: {2}, adjust: {3}", target, vo, ho, adjust);
+                BBLog.Info(MethodInfo.GetCurrentMethod(), "Target: {0}, vo: {1}, ho: {2}, adjust: {3}", target, vo, ho, corner);
 
                 // Above the target, then left of it (the arrow on the box's right side)
-                if (adjust.Y <= -vo + 5)
+                if (corner.Y <= -vo + 5)
                     placement = FBToolTipArrowPlacement.TopLeft;
-                else if (adjust.X <= -ho + 5)
+                else if (corner.X <= -ho + 5)
                     placement = FBToolTipArrowPlacement.RightTop;
                 else if (target is FrameworkElement)
                 {
                     // The target's top-right corner in box coordinates; a near-zero X means the
                     // right edges line up, so the arrow goes bottom-right.
-                    adjust = target.TranslatePoint(new Point((target as FrameworkElement).ActualWidth, 0), popupCtrl);
+                    corner = target.TranslatePoint(new Point((target as FrameworkElement).ActualWidth, 0), popupCtrl);
 
-                    if (adjust.X <= -ho + 5)
+                    if (corner.X <= -ho + 5)
                         placement = FBToolTipArrowPlacement.BottomRight;
                 }
 
