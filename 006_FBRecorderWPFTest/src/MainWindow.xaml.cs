@@ -356,7 +356,7 @@ namespace FBRecorderWPFTest {
                 cbVideoCodec.Items.Add(pVideoEncoderInfo);
                 // Defaults to the last Microsoft software encoder in the list. If none exists,
                 // index 0 stays selected.
-                if (pVideoEncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.Microsoft && pVideoEncoderInfo.bHardware == false) i32FoundIndex = cbVideoCodec.Items.Count - 1;
+                if (pVideoEncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.Microsoft && !pVideoEncoderInfo.bHardware) i32FoundIndex = cbVideoCodec.Items.Count - 1;
             }
 
             cbVideoCodec.SelectedIndex = i32FoundIndex;
@@ -673,7 +673,7 @@ namespace FBRecorderWPFTest {
             // each message lists only errors from the step that failed.
             pFBGlobalData.ResetGlobalErrors();
 
-            if (pFBRecorder.InitRecording(pFBRecorderSettings) == false) {
+            if (!pFBRecorder.InitRecording(pFBRecorderSettings)) {
                 TFBGlobalErrorCore[] arrErrors = pFBGlobalData.GetGlobalErrors();
                 if (arrErrors.Length > 0) {
                     string sMessage = "Unable to init a recording:";
@@ -688,7 +688,7 @@ namespace FBRecorderWPFTest {
 
             pFBGlobalData.ResetGlobalErrors();
 
-            if (pFBRecorder.StartRecording() == false) {
+            if (!pFBRecorder.StartRecording()) {
                 TFBGlobalErrorCore[] arrErrors = pFBGlobalData.GetGlobalErrors();
                 if (arrErrors.Length > 0) {
                     string sMessage = "Unable to start a recording:";
@@ -736,7 +736,7 @@ namespace FBRecorderWPFTest {
         }
 
         private void PauseRecording() {
-            if (pFBRecorder.PauseRecording() == false) {
+            if (!pFBRecorder.PauseRecording()) {
                 MessageBox.Show("Unable to pause a recording", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -745,7 +745,7 @@ namespace FBRecorderWPFTest {
         }
 
         private void ContinueRecording() {
-            if (pFBRecorder.ContinueRecording() == false) {
+            if (!pFBRecorder.ContinueRecording()) {
                 MessageBox.Show("Unable to continue a recording", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -777,22 +777,22 @@ namespace FBRecorderWPFTest {
             Int32Rect pUserRect = new Int32Rect();
             int v;
 
-            if (Int32.TryParse(tbRegionX.Text, out v) == false)
+            if (!Int32.TryParse(tbRegionX.Text, out v))
                 pUserRect.X = 0;
             else
                 pUserRect.X = v;
 
-            if (Int32.TryParse(tbRegionY.Text, out v) == false)
+            if (!Int32.TryParse(tbRegionY.Text, out v))
                 pUserRect.Y = 0;
             else
                 pUserRect.Y = v;
 
-            if (Int32.TryParse(tbRegionWidth.Text, out v) == false)
+            if (!Int32.TryParse(tbRegionWidth.Text, out v))
                 pUserRect.Width = 0;
             else
                 pUserRect.Width = v;
 
-            if (Int32.TryParse(tbRegionHeight.Text, out v) == false)
+            if (!Int32.TryParse(tbRegionHeight.Text, out v))
                 pUserRect.Height = 0;
             else
                 pUserRect.Height = v;
@@ -873,7 +873,7 @@ namespace FBRecorderWPFTest {
                     }
                 }
 
-                if (bIntersects == false) {
+                if (!bIntersects) {
                     MessageBox.Show("The region doesn't intersect any display.\r\nFix the region settings and press the Start again.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return false;
                 }
@@ -999,7 +999,7 @@ namespace FBRecorderWPFTest {
             
             // On both failure paths the preview is disposed before returning, so no device stays
             // open.
-            if (pWebCamPreview.CanUse() == false) {
+            if (!pWebCamPreview.CanUse()) {
                 MessageBox.Show("Unable to preview a selected device.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                 pWebCamPreview.Dispose();
                 return;
@@ -1009,7 +1009,7 @@ namespace FBRecorderWPFTest {
 
             int i4 = Environment.TickCount;
 
-            if (pWebCamPreview.Start() == false) {
+            if (!pWebCamPreview.Start()) {
                 MessageBox.Show("Unable to start a preview.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                 pWebCamPreview.Dispose();
                 return;
@@ -1206,7 +1206,7 @@ namespace FBRecorderWPFTest {
         /// closing. In that case a second Close call is skipped.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e) {
-            if (regionSelectionForm != null && regionSelectionFormClosing == false) {
+            if (regionSelectionForm != null && !regionSelectionFormClosing) {
                 regionSelectionForm.Close();
             }
         }
