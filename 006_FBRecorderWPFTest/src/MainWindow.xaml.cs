@@ -1151,7 +1151,7 @@ namespace FBRecorderWPFTest {
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_type_core] = (int)BackgroundType;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_image_id_core] = this.iWebcamTestBackgroundID;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_type_core] = (int)BackgroundType;
-                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_color_core] = (uint)0xff000000;
+                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_color_core] = 0xff000000;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_background_type_core] = (int)BackgroundType;
 
                 pFBrecorderVideoCaptureDevice.listFBVideoFilterParametersCore.Add(pFBVideoFilterParameters);

@@ -41,7 +41,7 @@ namespace FBRecorderWPFTest
             this.cbBackgroundType.Items.Add(TFBBackgroundTypesCore.TFBBackgroundTypesCore_Transient);            
             // Setting SelectedItem raises SelectionChanged, so the preview receives this initial
             // type right away; the items must be added first or the value is not found.
-            this.cbBackgroundType.SelectedItem = (object)FBBackgroundTypesCore;
+            this.cbBackgroundType.SelectedItem = FBBackgroundTypesCore;
 
             // fill-in flip types
             this.cbFlipType.Items.Add(TFBFlipTypesCore.TFBFlipTypesCore_Normal);
@@ -50,7 +50,7 @@ namespace FBRecorderWPFTest
             this.cbFlipType.Items.Add(TFBFlipTypesCore.TFBFlipTypesCore_Both);
             // As with the background list, this raises SelectionChanged and sends the initial flip
             // type to the preview.
-            this.cbFlipType.SelectedItem = (object)FBFlipTypesCore;
+            this.cbFlipType.SelectedItem = FBFlipTypesCore;
         }
 
         private Int64 i64LastDrawTime = -1;
@@ -80,7 +80,7 @@ namespace FBRecorderWPFTest
                 image.SetBackBuffer(System.Windows.Interop.D3DResourceType.IDirect3DSurface9, scenePtr, true);
                 // The dirty rect covers the whole surface, e.g. a 640x480 frame gives (0, 0, 640,
                 // 480).
-                image.AddDirtyRect(new Int32Rect(0, 0, (int) size.Width, (int) size.Height));
+                image.AddDirtyRect(new Int32Rect(0, 0, size.Width, size.Height));
                 // Always unlock the image when finished
                 image.Unlock();
 

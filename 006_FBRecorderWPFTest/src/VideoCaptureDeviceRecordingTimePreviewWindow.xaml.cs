@@ -56,7 +56,7 @@ namespace FBRecorderWPFTest
                 image.SetBackBuffer(System.Windows.Interop.D3DResourceType.IDirect3DSurface9, scenePtr, true);
                 // The dirty rect covers the whole surface, e.g. a 640x480 frame gives (0, 0, 640,
                 // 480).
-                image.AddDirtyRect(new Int32Rect(0, 0, (int)size.Width, (int)size.Height));
+                image.AddDirtyRect(new Int32Rect(0, 0, size.Width, size.Height));
                 // Always unlock the image when finished
                 image.Unlock();
 
