@@ -897,7 +897,7 @@ namespace FBRecorderWPFTest {
 
                 foreach (var d in VideoCaptureDevicesControls) {
                     if (d.cbDevices.SelectedItem != null) {
-                        int usedTimes = 0;
+                        int usedTimes;
                         if (dictDeviceUsedCount.TryGetValue(d.cbDevices.SelectedItem, out usedTimes)) {
                             usedTimes++;
                             dictDeviceUsedCount[d.cbDevices.SelectedItem] = usedTimes;
@@ -1084,7 +1084,7 @@ namespace FBRecorderWPFTest {
         /// </summary>
         private void SetupWebCamFilters(TFBRecorderVideoCaptureDevice pFBrecorderVideoCaptureDevice) {
             #region crop
-            int i32CropWebcamX = 0, i32CropWebcamY = 0, i32CropWebcamWidth = 0, i32CropWebcamHeight = 0;
+            int i32CropWebcamX, i32CropWebcamY, i32CropWebcamWidth, i32CropWebcamHeight;
 
             int.TryParse(this.tbCropWebcamX.Text, out i32CropWebcamX);
             int.TryParse(this.tbCropWebcamY.Text, out i32CropWebcamY);
