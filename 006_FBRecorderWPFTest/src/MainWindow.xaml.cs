@@ -132,7 +132,7 @@ namespace FBRecorderWPFTest {
                     arraData[i] = (byte)rnd.Next(255);
                 }
 
-                btmapSrc = BitmapSource.Create(640, 480, 96.0, 96.0, PixelFormats.Bgr32, null, arraData, i32Stride);
+                btmapSrc = BitmapSource.Create(i32Width, i32Height, 96.0, 96.0, PixelFormat, null, arraData, i32Stride);
                 // The returned id is what the background removal filter refers to. Set image
                 // replaces the image under the same id, so filters built later pick up the new
                 // picture.
@@ -524,13 +524,13 @@ namespace FBRecorderWPFTest {
 
                         //add a volume correction filter
                         pFBAudioFilterParameters = new TFBAudioFilterParametersCore();
-                        pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_audio_filter_id_core] = 2;
+                        pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_audio_filter_id_core] = (int)AudioFilterIdentifierCore.Volume;
                         pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_volume_level_percents_core] = 400;
                         pFBRecorderAudioDeviceCore.listFBAudioFilterParametersCore.Add(pFBAudioFilterParameters);
 
                         //add another noise reduction filter
                         pFBAudioFilterParameters = new TFBAudioFilterParametersCore();
-                        pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_audio_filter_id_core] = 3;
+                        pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_audio_filter_id_core] = (int)AudioFilterIdentifierCore.NoiseReduction;
                         pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_denoise_rnn_model_core] = 0;
                         pFBAudioFilterParameters.dictParameters[TFBAudioFilterParametersCore.key_noise_reduction_rate_core] = 100.0;
                         pFBRecorderAudioDeviceCore.listFBAudioFilterParametersCore.Add(pFBAudioFilterParameters);
@@ -625,7 +625,7 @@ namespace FBRecorderWPFTest {
                     if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None && cbRemoveBackground.IsChecked != true) {
                         foreach(TFBRecorderVideoCaptureDevice pFBVideoCaptureDeviceCore in pFBRecorderSettings.listVideoCaptureDevices) {
                             TFBVideoFilterParametersCore pFBVideoFilterParameters = new TFBVideoFilterParametersCore();
-                            pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = 7; //'flip'
+                            pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = (int)TFBVideoFilterIDCore.FRBnn_VF_Flip;
                             pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)cbWebCamFlipMode.SelectedItem;
 
                             pFBVideoCaptureDeviceCore.listFBVideoFilterParametersCore.Add(pFBVideoFilterParameters);
@@ -1096,7 +1096,7 @@ namespace FBRecorderWPFTest {
             // unparsable X or Y falls back to 0.
             if (i32CropWebcamWidth > 0 && i32CropWebcamHeight > 0) {
                 TFBVideoFilterParametersCore pFBVideoFilterParameters = new TFBVideoFilterParametersCore();
-                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = 9; //crop
+                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = (int)TFBVideoFilterIDCore.FRBnn_VF_Crop;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_crop_x_core] = i32CropWebcamX;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_crop_y_core] = i32CropWebcamY;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_crop_width_core] = i32CropWebcamWidth;
@@ -1111,7 +1111,7 @@ namespace FBRecorderWPFTest {
             #region remove background
             if (cbRemoveBackground.IsChecked == true) {
                 TFBVideoFilterParametersCore pFBVideoFilterParameters = new TFBVideoFilterParametersCore();
-                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = 5;
+                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = (int)TFBVideoFilterIDCore.FRBnn_VF_BackgroundSeparation;
                 // The OpenVINO model variants load from an OpenVINO\Models folder next to the
                 // executable. Every other model loads from ONNX\Models.
                 if ((TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem == TFBNNModelNameIDCore.FBR21VideoThreshold512ModelOpenVINOInt8 || (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem == TFBNNModelNameIDCore.FBR21VideoThreshold512ModelOpenVINOInt64 || (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem == TFBNNModelNameIDCore.FBR21VideoThreshold512ModelOpenVINOInt32 || (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem == TFBNNModelNameIDCore.FBR21VideoThreshold512ModelOpenVINO64 || (TFBNNModelNameIDCore)this.cbRemoveBackgroundModel.SelectedItem == TFBNNModelNameIDCore.FBR21VideoThreshold512ModelOpenVINO32) {
@@ -1192,7 +1192,7 @@ namespace FBRecorderWPFTest {
                 //flip
                 TFBVideoFilterParametersCore pFBVideoFilterParameters = new TFBVideoFilterParametersCore();
                 // The flip filter is always appended, even when the mode is None.
-                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = 7; //'flip'
+                pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_video_filter_id_core] = (int)TFBVideoFilterIDCore.FRBnn_VF_Flip;
                 pFBVideoFilterParameters.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)cbWebCamFlipMode.SelectedItem;
 
                 pFBrecorderVideoCaptureDevice.listFBVideoFilterParametersCore.Add(pFBVideoFilterParameters);
