@@ -205,8 +205,8 @@ namespace FBRecorderWPFTest {
 
             TFBSubProviderTypeCore[] arraNNSubProviders = { TFBSubProviderTypeCore.MT_4x_CPU, TFBSubProviderTypeCore.Intel_OpenCL_GPU, TFBSubProviderTypeCore.Intel_OpenCL_iGPU, TFBSubProviderTypeCore.Inte_OpenCL_FP16_GPU};
 
-            foreach (TFBSubProviderTypeCore fbProviderTypeCore in arraNNSubProviders) {
-                cbNNSubProvider.Items.Add(fbProviderTypeCore);
+            foreach (TFBSubProviderTypeCore fbSubProviderTypeCore in arraNNSubProviders) {
+                cbNNSubProvider.Items.Add(fbSubProviderTypeCore);
             }
 
             cbNNSubProvider.SelectedIndex = 0;
@@ -229,8 +229,8 @@ namespace FBRecorderWPFTest {
 
             int[] arraBlurIterations = { 1, 2, 3, 4, 5, 6, 7, 8 };
 
-            foreach (int iIteraion in arraBlurIterations) {
-                cbBlurIterations.Items.Add(iIteraion);
+            foreach (int iIteration in arraBlurIterations) {
+                cbBlurIterations.Items.Add(iIteration);
             }
 
             cbBlurIterations.SelectedIndex = 0;
@@ -269,16 +269,16 @@ namespace FBRecorderWPFTest {
 
             int[] arraBoxBlurKernelSize = { 3, 5, 7, 9, 11, 15, 19, 25, 31, 37, 45, 55 };
 
-            foreach (int iIteraion in arraBoxBlurKernelSize) {
-                cbBoxBlurKernelSize.Items.Add(iIteraion);
+            foreach (int iKernelSize in arraBoxBlurKernelSize) {
+                cbBoxBlurKernelSize.Items.Add(iKernelSize);
             }
 
             cbBoxBlurKernelSize.SelectedIndex = 0;
 
             int[] arraMaskBlurKernelSize = { 3, 5, 7, 9, 11, 15, 19, 25, 31, 37, 45, 55 };
 
-            foreach (int iIteraion in arraMaskBlurKernelSize) {
-                cbMaskBlurKernelSize.Items.Add(iIteraion);
+            foreach (int iKernelSize in arraMaskBlurKernelSize) {
+                cbMaskBlurKernelSize.Items.Add(iKernelSize);
             }
 
             // Index 1 selects a mask kernel size of 5, while the box blur kernel defaults to 3.
@@ -1355,8 +1355,8 @@ namespace FBRecorderWPFTest {
 
         private void SetResizeRegionPercentsCaption(double dvalue) {
             // The caption shows the slider value rounded to a whole percent.
-            String i32Value = Convert.ToInt32(dvalue).ToString();
-            lbResizeRegionPercents.Content = "Resize region percents: " + i32Value + "%";
+            String sValue = Convert.ToInt32(dvalue).ToString();
+            lbResizeRegionPercents.Content = "Resize region percents: " + sValue + "%";
         }
 
         private void slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
