@@ -645,7 +645,7 @@ namespace FBRecorderWPFTest {
                 //mouse capture settings
                 pFBRecorderSettings.pMouseCursorCaptureParametersCore.bRecordMouseCursor = cbRecordMouseCursor.IsChecked == true;
                 pFBRecorderSettings.pMouseCursorCaptureParametersCore.bRecordMouseCursorAsTrack = cbRecordMouseCursorAsTrack.IsChecked == true;
-                if (cbHihglightMouseCursor.IsChecked == true) {
+                if (cbHighlightMouseCursor.IsChecked == true) {
                     // -1 means no cursor highlight image.
                     pFBRecorderSettings.pMouseCursorCaptureParametersCore.i32MouseCursorHighlightImageId = iMouseCursorHighlightImageId;
                 }
