@@ -981,9 +981,9 @@ namespace FBRecorderWPFTest {
                 return;
             }
 
-            // Tick counts measure three intervals: creation (i2 - i1), Start (i5 - i4) and Stop
-            // plus Dispose (i7 - i6). They are logged after the dialog closes.
-            int i1 = Environment.TickCount;
+            // Tick counts measure three intervals: creation, Start, and Stop plus Dispose. They are
+            // logged after the dialog closes.
+            int i32CreateBegin = Environment.TickCount;
 
             var device = (TFBVideoCaptureDeviceDescriptionCore) pControls.cbDevices.SelectedItem;
             var stream = (int) pControls.cbStreams.SelectedItem;
@@ -1005,9 +1005,9 @@ namespace FBRecorderWPFTest {
                 return;
             }
 
-            int i2 = Environment.TickCount;
+            int i32CreateEnd = Environment.TickCount;
 
-            int i4 = Environment.TickCount;
+            int i32StartBegin = Environment.TickCount;
 
             if (!pWebCamPreview.Start()) {
                 MessageBox.Show("Unable to start a preview.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1015,7 +1015,7 @@ namespace FBRecorderWPFTest {
                 return;
             }
 
-            int i5 = Environment.TickCount;
+            int i32StartEnd = Environment.TickCount;
 
             VideoCaptureDevicePreviewWindow form = new VideoCaptureDevicePreviewWindow(pWebCamPreview, btnSetImage_Click, (TFBBackgroundTypesCore)cbBackgroundType.SelectedItem, (TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem);
             
@@ -1023,13 +1023,13 @@ namespace FBRecorderWPFTest {
             // and disposed.
             form.ShowDialog();
 
-            int i6 = Environment.TickCount;
+            int i32StopBegin = Environment.TickCount;
 
             pWebCamPreview.Stop();
             pWebCamPreview.Dispose();
 
-            int i7 = Environment.TickCount;
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Webcam create time {0}ms, start time: {1}ms, stop time {2}ms", i2 - i1, i5 - i4, i7 - i6);
+            int i32StopEnd = Environment.TickCount;
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Webcam create time {0}ms, start time: {1}ms, stop time {2}ms", i32CreateEnd - i32CreateBegin, i32StartEnd - i32StartBegin, i32StopEnd - i32StopBegin);
         }
 
         /// <summary>
