@@ -276,7 +276,7 @@ namespace FBRecorderUI
 						}
 						else
 						{
-							if (connectionError == true)
+							if (connectionError)
 								stage = Stage.InitRetry;
 							else
 								stage = Stage.Connect;
@@ -390,7 +390,7 @@ namespace FBRecorderUI
 				{
 					// A cancelled upload also returns false. The token check keeps a user close
 					// from being reported as an error, and a connection error offers the retry stage.
-					if (t.Result == false && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
+					if (!t.Result && !cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
 					{
 						BBDialog.Show(Properties.Resources.Failed_uploading_video, Title, BBMessageBoxButtons.Close, BBMessageBoxIcon.Warning);
 						this.Close();

@@ -223,13 +223,13 @@ namespace FBRecorderUI {
                 // recording of 24 hours or more keeps its whole days.
                 TimeSpan ts = TimeSpan.FromSeconds(file.Duration);
                 if((int)ts.TotalHours >= 1) {
-                    newItem.DurationStr = string.Format(Properties.Resources.hh_mm_ss, (int)ts.TotalHours, (int)ts.Minutes, (int)ts.Seconds);
+                    newItem.DurationStr = string.Format(Properties.Resources.hh_mm_ss, (int)ts.TotalHours, ts.Minutes, ts.Seconds);
                 }
                 else if((int)ts.TotalMinutes >= 1) {
-                    newItem.DurationStr = string.Format(Properties.Resources.mm_ss, (int)ts.Minutes, (int)ts.Seconds);
+                    newItem.DurationStr = string.Format(Properties.Resources.mm_ss, ts.Minutes, ts.Seconds);
                 }
                 else {
-                    newItem.DurationStr = string.Format(Properties.Resources.ss, (int)ts.Seconds);
+                    newItem.DurationStr = string.Format(Properties.Resources.ss, ts.Seconds);
                 }
                 newItem.DimensionsStr = string.Format(Properties.Resources.Dimensions_format, file.Width, file.Height);
                 if(File.Exists(file.Path)) {
@@ -389,8 +389,8 @@ namespace FBRecorderUI {
                 CalculatedTileWidth = TileMinWidth;
             }
             else {
-                var w = lvRecordings.ActualWidth / (TileMinWidth + TileMargin);
-                CalculatedTileWidth = lvRecordings.ActualWidth / Math.Floor(w) - TileMargin;
+                var columns = lvRecordings.ActualWidth / (TileMinWidth + TileMargin);
+                CalculatedTileWidth = lvRecordings.ActualWidth / Math.Floor(columns) - TileMargin;
             }
             // Only a normal-state window updates the remembered bounds. This keeps the maximized
             // or minimized geometry out of the saved rect.
