@@ -206,8 +206,7 @@ namespace FBRecorderUI
 
             Task.Run(() =>
             {
-                RefreshTokenResult refreshTokenResult = DropboxClient.ExchangeAuthCode(FBConst.FBDropboxClientId, FBConst.FBDropboxClientSecret, authData, authCode);
-                return refreshTokenResult;
+                return DropboxClient.ExchangeAuthCode(FBConst.FBDropboxClientId, FBConst.FBDropboxClientSecret, authData, authCode);
             })
             .ContinueWith(t =>
             {
@@ -285,12 +284,10 @@ namespace FBRecorderUI
                         if (state == null || !state.Result)
                             return null;
 
-                        UserInfoResult userInfoResult = dropboxClient.GetUserInfo(
+                        return dropboxClient.GetUserInfo(
                             FBConst.FBDropboxClientId, FBConst.FBDropboxClientSecret,
                             ref app.secureSettings.DropboxAuth.Refresh,
                             ref app.secureSettings.DropboxAuth.Access, out connectionError);
-
-                        return userInfoResult;
                     }
                 }).
                 ContinueWith(t =>
