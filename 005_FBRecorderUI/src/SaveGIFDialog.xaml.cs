@@ -43,7 +43,7 @@ namespace FBRecorderUI
             InitializeComponent();
             Owner = owner;
 
-            // set rabbuttons availability based on source video resolution
+            // set radio buttons availability based on source video resolution
             if (recInfo.Height >= 480) rbMedium.Visibility = Visibility.Visible;
             // Height of 720 or more shows High; anything lower shows Original instead, so Original
             // is offered only when High is not.

@@ -135,7 +135,7 @@ namespace FBRecorderUI
                     // Entering Main resets the title and description, so anything typed earlier is
                     // replaced after every Init.
                     edtTitle.Text = videoEditControl.VideoItem.Title;
-                    edtDescription.Text = string.Format(Properties.Resources.Created_with_p, FBConst.AppNameLong); ;
+                    edtDescription.Text = string.Format(Properties.Resources.Created_with_p, FBConst.AppNameLong);
                     break;
                 case Stage.SavingVideo:
                     lblUpload.Text = Properties.Resources.Saving_video_d;
