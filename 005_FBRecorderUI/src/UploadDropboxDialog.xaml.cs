@@ -72,7 +72,7 @@ namespace FBRecorderUI
             btnClose.Click += btnCancel_Click;
         }
 
-        private void MetroWindow_Closing(object sender, CancelEventArgs e)
+        private void BBDialogBase_Closing(object sender, CancelEventArgs e)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
@@ -325,11 +325,11 @@ namespace FBRecorderUI
 
             try
             {
-                BitmapImage logo = new BitmapImage();
-                logo.BeginInit();
-                logo.UriSource = new Uri(userInfo.PictureUrl);
-                logo.EndInit();
-                brushAccountImage.ImageSource = logo;
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.UriSource = new Uri(userInfo.PictureUrl);
+                bitmap.EndInit();
+                brushAccountImage.ImageSource = bitmap;
             }
             catch (Exception ex)
             {
@@ -341,7 +341,7 @@ namespace FBRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
-        private void bntSignOut_Click(object sender, RoutedEventArgs e)
+        private void btnSignOut_Click(object sender, RoutedEventArgs e)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 

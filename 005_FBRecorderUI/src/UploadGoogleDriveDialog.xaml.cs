@@ -84,7 +84,7 @@ namespace FBRecorderUI
 		{
 			base.OnApplyTemplate();
 			// The template's close button goes through the same path as Cancel. Every close then
-			// reaches MetroWindow_Closing, which cancels work and removes the temp file.
+			// reaches BBDialogBase_Closing, which cancels work and removes the temp file.
 			btnClose.Click += (object sender, RoutedEventArgs e) => btnCancel_Click(sender, e);
 		}
 
@@ -92,7 +92,7 @@ namespace FBRecorderUI
 		/// Cancels whatever phase is running and deletes the rendered file. Running tasks check the
 		/// token and stop on their own.
 		/// </summary>
-		private void MetroWindow_Closing(object sender, CancelEventArgs e)
+		private void BBDialogBase_Closing(object sender, CancelEventArgs e)
 		{
 			BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 			CancelToken();
@@ -307,7 +307,7 @@ namespace FBRecorderUI
 			BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
 		}
 
-		private void bntSignOut_Click(object sender, RoutedEventArgs e)
+		private void btnSignOut_Click(object sender, RoutedEventArgs e)
 		{
 			BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 			if (app.secureSettings.GoogleDriveAuth != null)

@@ -43,7 +43,7 @@ namespace FBRecorderUI {
             this.btnClose.Click += new RoutedEventHandler(this.btnCancel_Click);
         }
 
-        private void MetroWindow_Closing(object sender, CancelEventArgs e) {
+        private void BBDialogBase_Closing(object sender, CancelEventArgs e) {
             BBLog.Info(BBLog.CurrentMethod(), "Enter");
             // The token is cancelled before the temp file is deleted, so work that is still
             // running is told to stop first.
@@ -235,7 +235,7 @@ namespace FBRecorderUI {
             BBLog.Info(BBLog.CurrentMethod(), "Exit");
         }
 
-        private void bntSignOut_Click(object sender, RoutedEventArgs e) {
+        private void btnSignOut_Click(object sender, RoutedEventArgs e) {
             BBLog.Info(BBLog.CurrentMethod(), "Enter");
             // Clearing the token and calling Init again always lands on the Connect stage.
             app.secureSettings.MicrosoftAuth = null;

@@ -70,12 +70,12 @@ namespace FBRecorderUI
         {
             base.OnApplyTemplate();
 
-            // The template's close button follows the same Close path as Cancel, so OnClosing
-            // cleanup always runs.
+            // The template's close button follows the same Close path as Cancel, so
+            // BBDialogBase_Closing cleanup always runs.
             btnClose.Click += btnCancel_Click;
         }
 
-        private void OnClosing(object sender, CancelEventArgs e)
+        private void BBDialogBase_Closing(object sender, CancelEventArgs e)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
@@ -309,11 +309,11 @@ namespace FBRecorderUI
             {
                 // The avatar is loaded from its URL. A bad or missing URL is logged, and the
                 // account name is still shown.
-                var brush = new BitmapImage();
-                brush.BeginInit();
-                brush.UriSource = new Uri(userInfo.PictureUrl);
-                brush.EndInit();
-                brushAccountImage.ImageSource = brush;
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.UriSource = new Uri(userInfo.PictureUrl);
+                bitmap.EndInit();
+                brushAccountImage.ImageSource = bitmap;
             }
             catch (Exception e)
             {
@@ -325,7 +325,7 @@ namespace FBRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
-        private void bntSignOut_Click(object sender, RoutedEventArgs e)
+        private void btnSignOut_Click(object sender, RoutedEventArgs e)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
@@ -487,8 +487,8 @@ namespace FBRecorderUI
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            // A fresh token is created for each save so that OnClosing can cancel this render.
-            // Earlier sources stay cancelled.
+            // A fresh token is created for each save so that BBDialogBase_Closing can cancel this
+            // render. Earlier sources stay cancelled.
             this.cancellationTokenSource = new CancellationTokenSource();
 
             string path = await Task.Run(() =>
@@ -565,7 +565,8 @@ namespace FBRecorderUI
                 return false;
             }
 
-            // The path is remembered so that OnClosing can delete it and a retry can reuse it.
+            // The path is remembered so that BBDialogBase_Closing can delete it and a retry can
+            // reuse it.
             uploadFilePath = path;
             uploadConnectionError = false;
             // This upload gets its own token, which both the chunk loop and VideoUpload observe.
