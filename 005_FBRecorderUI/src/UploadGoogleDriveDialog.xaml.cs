@@ -18,7 +18,7 @@ using FBTypesCore;
 namespace FBRecorderUI
 {
 	/// <summary>
-	/// Interaction logic for UploadGoogleDrive.xaml
+	/// Interaction logic for UploadGoogleDriveDialog.xaml
 	/// </summary>
 	public partial class UploadGoogleDriveDialog : BBDialogBase
 	{
