@@ -11,18 +11,6 @@ using System.Management;
 
 namespace FBRecorderUI
 {
-    /// <summary>
-    /// Export settings; FPS is held as two longs, read here as a rational pair.
-    /// </summary>
-    public class VideoEditorExportMP4Options
-    {
-        public int Width;
-        public int Height;
-        public Tuple<long, long> FPS;
-        public TVideoEncoderInfoCore videoEncoder;
-        public TAudioEncoderInfoCore audioEncoder;
-    }
-
     [System.Runtime.InteropServices.Guid("73F64F78-C38B-42C7-849D-B7E36BF219F1")]
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
     [System.Runtime.InteropServices.ComVisible(true)]

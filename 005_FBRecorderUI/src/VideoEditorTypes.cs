@@ -29,6 +29,18 @@ namespace FBRecorderUI {
     }
 
     /// <summary>
+    /// Export settings; FPS is held as two longs, read here as a rational pair.
+    /// </summary>
+    public class VideoEditorExportMP4Options
+    {
+        public int Width;
+        public int Height;
+        public Tuple<long, long> FPS;
+        public TVideoEncoderInfoCore videoEncoder;
+        public TAudioEncoderInfoCore audioEncoder;
+    }
+
+    /// <summary>
     /// A queued editor command; DoProgress marks whether running Func reports progress.
     /// </summary>
     public class CommandItem
