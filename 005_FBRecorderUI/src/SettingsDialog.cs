@@ -107,30 +107,30 @@ namespace FBRecorderUI
                 if (this.cbxReportLogsFor.Items[i] is ComboBoxItem cbxItem && i < logCollectCount.Length)
                 {
                     var logValue = (BBLogCollect)i;
-                    var tmp = "";
+                    string sessionsText;
                     // A count of exactly 1 uses the singular resource. Every other count,
                     // including 0, uses the "n sessions" format.
                     if (logCollectCount[i] == 1)
                     {
-                        tmp = Properties.Resources.one_session;
+                        sessionsText = Properties.Resources.one_session;
                     }
                     else
                     {
-                        tmp = string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
+                        sessionsText = string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
                     }
                     switch (logValue)
                     {
                         case BBLogCollect.Current:
-                            cbxItem.Content = string.Format(Properties.Resources.Last_two_sessions_p, tmp);
+                            cbxItem.Content = string.Format(Properties.Resources.Last_two_sessions_p, sessionsText);
                             break;
                         case BBLogCollect.OneDay:
-                            cbxItem.Content = string.Format(Properties.Resources.Last_day_p, tmp);
+                            cbxItem.Content = string.Format(Properties.Resources.Last_day_p, sessionsText);
                             break;
                         case BBLogCollect.TwoDays:
-                            cbxItem.Content = string.Format(Properties.Resources.Last_2_days_p, tmp);
+                            cbxItem.Content = string.Format(Properties.Resources.Last_2_days_p, sessionsText);
                             break;
                         case BBLogCollect.FiveDays:
-                            cbxItem.Content = string.Format(Properties.Resources.Last_5_days_p, tmp);
+                            cbxItem.Content = string.Format(Properties.Resources.Last_5_days_p, sessionsText);
                             break;
                     }
                 }
@@ -334,7 +334,7 @@ namespace FBRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             // The caller's hold state is saved and restored rather than simply cleared. This keeps
             // the method usable in the middle of LoadSettings.
-            var tmp = this.bHoldSettingsChange;
+            var bSavedHoldSettingsChange = this.bHoldSettingsChange;
             this.bHoldSettingsChange = true;
             var curItem = this.cbxWebcam.SelectedItem;
             this.SetupWebcam();
@@ -351,7 +351,7 @@ namespace FBRecorderUI
             // The flag is restored before the selection is reapplied. This lets
             // cbxWebcam_SelectionChanged persist a new device and restart the preview when the
             // selection really changed.
-            this.bHoldSettingsChange = tmp;
+            this.bHoldSettingsChange = bSavedHoldSettingsChange;
             if (curItem != null)
             {
                 this.cbxWebcam.SelectedItem = curItem;
@@ -403,16 +403,16 @@ namespace FBRecorderUI
             {
                 int numTag;
                 // A hack to handle both int and string tags
-                var tmp = (item as ComboBoxItem).Tag;
+                var tag = (item as ComboBoxItem).Tag;
                 // Tags set in code are ints, but Tags written in XAML (such as cbxVideoQuality)
                 // arrive as strings. For example, "75" parses to 75.
-                if (tmp is int)
+                if (tag is int)
                 {
-                    numTag = (int)tmp;
+                    numTag = (int)tag;
                 }
                 else
                 {
-                    numTag = int.Parse(tmp as string);
+                    numTag = int.Parse(tag as string);
                 }
                 int curTmpDist = Math.Abs(numTag - value);
                 if (curTmpDist < curDist)
