@@ -552,7 +552,7 @@ namespace FBRecorderUI
 
             if (this.mainWindow.smSoundSrcMic.AudioInfo != null)
             {
-                this.mainWindow.SetMicSliderPositionUsingGain((double)(this.mainWindow.smSoundSrcMic.AudioInfo.Level * 100.0));
+                this.mainWindow.SetMicSliderPositionUsingGain(this.mainWindow.smSoundSrcMic.AudioInfo.Level * 100.0);
             }
 
             // The label is refreshed from the slider value after the main window has set the gain.
@@ -1344,11 +1344,11 @@ namespace FBRecorderUI
             //only update UI if needed
             if (this.lastDownloadPerc != perc)
             {
-                base.Dispatcher.BeginInvoke((Action)(() =>
+                base.Dispatcher.BeginInvoke(() =>
                 {
                     this.lastDownloadPerc = perc;
                     lblUpdateChecking.Text = string.Format(Properties.Resources.Downloading_update_perc, perc);
-                }), System.Windows.Threading.DispatcherPriority.Send);
+                }, System.Windows.Threading.DispatcherPriority.Send);
             }
         }
         private void CheckForUpdate_Complete(bool success)
@@ -1356,7 +1356,7 @@ namespace FBRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             // Completion can arrive from another thread, so the UI work is marshalled through the
             // dispatcher.
-            base.Dispatcher.BeginInvoke((Action)(() =>
+            base.Dispatcher.BeginInvoke(() =>
             {
                 this.InitCheckForUpdates();
                 // The restart prompt is only shown while the Help page is visible.
@@ -1375,7 +1375,7 @@ namespace FBRecorderUI
                         this.DialogResult = true;
                     }
                 }
-            }));
+            });
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
         /// <summary>
@@ -1427,7 +1427,7 @@ namespace FBRecorderUI
                 }).ContinueWith((task) =>
                 {
                     this.checkingForUpdate = false;
-                    base.Dispatcher.BeginInvoke((Action)(() =>
+                    base.Dispatcher.BeginInvoke(() =>
                     {
                         this.InitCheckForUpdates();
                         // Show "up to date" when no update is available
@@ -1435,7 +1435,7 @@ namespace FBRecorderUI
                         {
                             this.brdUpdateUpToDate.Visibility = Visibility.Visible;
                         }
-                    }));
+                    });
                 });
                 // This call runs before the task completes, while checkingForUpdate is true, so it
                 // shows the checking panel.
@@ -1655,7 +1655,7 @@ namespace FBRecorderUI
             this.SaveSupportSettings();
             var options = new BBProgressDialogOptions()
             {
-                Caption = ((Window)this.mainWindow).Title,
+                Caption = this.mainWindow.Title,
                 Text = "Applying, please wait",
                 InfiniteProgress = true,
                 HideCancel = true,
