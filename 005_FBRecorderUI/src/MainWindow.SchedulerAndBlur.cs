@@ -373,7 +373,7 @@ namespace FBRecorderUI
                 if (item.id >= 0)
                     pFBRecorder.UpdateAreaToBeBlurrred(item.id, (int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
                 else
-                    item.id = (int)pFBRecorder.TestAndAddAreaToBeBlurrred((int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
+                    item.id = pFBRecorder.TestAndAddAreaToBeBlurrred((int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
             }
         }
 

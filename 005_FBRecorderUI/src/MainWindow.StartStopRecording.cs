@@ -397,7 +397,7 @@ namespace FBRecorderUI
                     {
                         // With noUI the failure is not shown, but the failure cleanup below still
                         // runs.
-                        if (noUI == false)
+                        if (!noUI)
                         {
                             switch (t.Result)
                             {
@@ -605,7 +605,7 @@ namespace FBRecorderUI
                             // that does not record a track per device.
                             if (IsVideoCaptureAsSeparateTrack || scheduledTaskRecording != null)
                             {
-                                if (scheduledTaskRecording == null || app.recorderSettings.VideoCaptureTrackPerDevice == true)
+                                if (scheduledTaskRecording == null || app.recorderSettings.VideoCaptureTrackPerDevice)
                                     regionFrame.StartPreviewFromCoreWebcam();
                             }
 

@@ -149,7 +149,7 @@ namespace FBRecorderUI
       /* Verify recording display: */
       if(app.recorderSettings.RecordingDisplay == null && displayAdaptersList.Length > 0)
       {
-        var Display = displayAdaptersList.FirstOrDefault(x => x.bPrimary == true);
+        var Display = displayAdaptersList.FirstOrDefault(x => x.bPrimary);
 
         if (Display != null)
         {
@@ -186,7 +186,7 @@ namespace FBRecorderUI
       }
 
       // Without D3D11 features the capture mode is forced to WGC, whatever was stored.
-      if(TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.D3D11compatible) == false)
+      if(!TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.D3D11compatible))
       {
         app.recorderSettings.ScreenCaptureMode = TFBCaptureModeCore.WGC;
       }
@@ -518,7 +518,7 @@ namespace FBRecorderUI
 
       // When the close mode is not handled by the app, the region frame and topmost state are
       // restored.
-      if (((App)App.Current).ProcessOnSettingsClose(closeMode) == false)
+      if (!((App)App.Current).ProcessOnSettingsClose(closeMode))
       {
         this.Topmost = true;
 
