@@ -444,9 +444,7 @@ namespace FBRecorderUI
                 string s = string.Format("pack://application:,,,/Images/CursorHighlights/MouseClickHighlight{0}.png", i);
                 BitmapImage b = new BitmapImage(new Uri(s));
 
-                int id;
-                id = pFBGlobalData.AddImage(b);
-                list.Add(id);
+                list.Add(pFBGlobalData.AddImage(b));
             }
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

@@ -292,7 +292,7 @@ namespace FBRecorderUI
                 FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.bDrawMouseCursorHighlightWhenMouseClickHighlightIsActive = false;
             }
 
-            Int32Rect recordingRect = new Int32Rect();
+            Int32Rect recordingRect;
             // A scheduled task supplies its own area, display and region. Otherwise the current UI
             // selection is used.
             if (scheduledTaskRecording != null)

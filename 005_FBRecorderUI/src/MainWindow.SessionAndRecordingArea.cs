@@ -433,14 +433,12 @@ namespace FBRecorderUI
       {
         displays = displayAdaptersList;
         title = string.Format(Properties.Resources.Displays_n, (sender as MenuItem).Header);
-        var desktopRect = GetDesktopRect();
       }
       else
       {
         var displayAdapter = (sender as MenuItem).Tag as TDisplayAdapterOutputCore;
         displays = new[] { displayAdapter };
         title = (sender as MenuItem).Header.ToString();
-        var rect = displayAdapter.AsInt32Rect;
       }
       regionFrame.ShowMonitorTitle(displays, title);
     }

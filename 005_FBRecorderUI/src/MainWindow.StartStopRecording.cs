@@ -649,8 +649,7 @@ namespace FBRecorderUI
                                 // thread.
                                 InitRecording(pFBRecorderSecond, nextRecordInfo).ContinueWith(task =>
                                 {
-                                    var x = task.Result;
-                                    if (x != InitRecorderResult.Success)
+                                    if (task.Result != InitRecorderResult.Success)
                                         nextRecordInfo = null;
                                 }).ConfigureAwait(false);
                             }
