@@ -247,9 +247,9 @@ namespace FBRecorderUI
 
             StopRecordingInternal();
 
-            // The segment that just ended is marked with status 0 and saved before the list is
-            // changed for the next segment.
-            this.curRecordInfo.Status = 0;
+            // The segment that just ended is marked with status Recording and saved before the list
+            // is changed for the next segment.
+            this.curRecordInfo.Status = FBRecordStatus.Recording;
             this.app.recordsList.Save(false);
 
             var res = false;

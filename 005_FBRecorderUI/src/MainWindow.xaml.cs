@@ -131,7 +131,7 @@ namespace FBRecorderUI
 
         internal int removeBackgroundBoxBlurKernelSize = 25;
 
-        internal TMklDnnBackgroundRemovalCPUTypeCore MklDnnBackgroundRemovalCPUTypeCore = (TMklDnnBackgroundRemovalCPUTypeCore)(-1);
+        internal TMklDnnBackgroundRemovalCPUTypeCore MklDnnBackgroundRemovalCPUTypeCore = TMklDnnBackgroundRemovalCPUTypeCore.FRBnn_MBnnRCPU_None;
 
         internal TDisplayAdapterOutputCore[] displayAdaptersList;
 
