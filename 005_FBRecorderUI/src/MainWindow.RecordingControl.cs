@@ -399,7 +399,7 @@ namespace FBRecorderUI
             return recordRect;
         }
 
-        // Evenfs
+        // Events
         private void btnStartRecording_Click(object sender, RoutedEventArgs e)
         {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");

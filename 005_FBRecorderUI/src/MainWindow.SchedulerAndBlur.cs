@@ -278,7 +278,7 @@ namespace FBRecorderUI
                 res = this.StartRecordingInternal();
                 if (res)
                 {
-                    this.nextRecordInfo = CreateNexRecordInfo(null);
+                    this.nextRecordInfo = CreateNextRecordInfo(null);
 
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Init second recorder");
                     // Preparing the standby recorder runs in the background. If that fails,

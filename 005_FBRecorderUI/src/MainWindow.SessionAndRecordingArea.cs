@@ -240,7 +240,7 @@ namespace FBRecorderUI
               // The interrupted record is kept in recInfo so a failed restart can put it back and
               // a successful one can copy its SequenceId, linking the resumed file to the
               // interrupted one.
-              curRecordInfo = CreateNexRecordInfo(nextRecordInfo?.Path);
+              curRecordInfo = CreateNextRecordInfo(nextRecordInfo?.Path);
 
               // The continuation may run off the UI thread, so all window and list work inside it
               // is marshalled back through the Dispatcher.

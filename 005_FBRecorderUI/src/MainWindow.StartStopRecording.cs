@@ -240,7 +240,7 @@ namespace FBRecorderUI
         /// excludePath is passed on to GetNextVideoPath. The new record starts with status
         /// Recording and the default untitled title.
         /// </summary>
-        private FBRecordInfo CreateNexRecordInfo(string excludePath = null)
+        private FBRecordInfo CreateNextRecordInfo(string excludePath = null)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             FBRecordInfo recordInfo = new FBRecordInfo
@@ -356,7 +356,7 @@ namespace FBRecorderUI
             sidePanel.SetVisible(true);
             sidePanel.Show();
 
-            curRecordInfo = CreateNexRecordInfo();
+            curRecordInfo = CreateNextRecordInfo();
             // Init starts before the countdown. Its first part (video, audio and capture settings)
             // runs here on the UI thread, and the core init then continues on the thread pool
             // while the countdown is shown.
@@ -639,7 +639,7 @@ namespace FBRecorderUI
                                 // The next record info is prepared together with a new recorder, so
                                 // the two must stay paired. It is cleared below if that recorder fails
                                 // to prepare.
-                                nextRecordInfo = CreateNexRecordInfo(null);
+                                nextRecordInfo = CreateNextRecordInfo(null);
 
                                 BBLog.Info(MethodBase.GetCurrentMethod(), "Init second recorder");
 

@@ -43,7 +43,7 @@ namespace FBRecorderUI
       //----------------------------------------------------------------------------------
       List<TFBAudioDeviceDescriptionCore> aInputs = TFBRecorderCore.EnumerateAudioOutputs();
 
-      bool bASIOInputsExist = false;
+      bool bRenderDevicesExist = false;
 
       foreach (var Input in aInputs)
       {
@@ -61,13 +61,13 @@ namespace FBRecorderUI
 
           spSoundSrcMicItems.Children.Add(mi);
         }
-        else bASIOInputsExist = true;
+        else bRenderDevicesExist = true;
       }
 
       // The microphone toggle is usable only when at least one item was added.
       tbAudioMicEnabled.IsEnabled = spSoundSrcMicItems.Children.Count > 0;
 
-      tbAudioPCEnabled.IsEnabled = bASIOInputsExist;
+      tbAudioPCEnabled.IsEnabled = bRenderDevicesExist;
 
       BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
     }

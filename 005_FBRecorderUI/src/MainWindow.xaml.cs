@@ -833,34 +833,34 @@ namespace FBRecorderUI
             // If there is more than 1 display, add
             if (displayAdaptersList.Length > 1)
             {
-                MenuItem s = new MenuItem();
-                s.Header = "";
-                s.Click += RecordingAreaMenu_Item_Click;
-                s.MouseEnter += RecordingAreaMenu_Item_MouseEnter;
-                s.MouseLeave += RecordingAreaMenu_Item_MouseLeave;
+                MenuItem allDisplaysItem = new MenuItem();
+                allDisplaysItem.Header = "";
+                allDisplaysItem.Click += RecordingAreaMenu_Item_Click;
+                allDisplaysItem.MouseEnter += RecordingAreaMenu_Item_MouseEnter;
+                allDisplaysItem.MouseLeave += RecordingAreaMenu_Item_MouseLeave;
 
                 for (int i = 0; i < displayAdaptersList.Length; i++)
                 {
                     // Add item
-                    MenuItem a = new MenuItem();
+                    MenuItem displayItem = new MenuItem();
                     // Friendly names are compared case-insensitively. When two or more displays
                     // share a name, the name alone cannot tell them apart, so the item shows only
                     // its position, e.g. "Display 2" instead of "Display 2 (name)".
                     if (displayAdaptersList.Where(x => x.sFriendlyName.ToLower() == displayAdaptersList[i].sFriendlyName.ToLower()).Count() > 1)
                     {
-                        a.Header = string.Format(Properties.Resources.Display_n, i + 1);
+                        displayItem.Header = string.Format(Properties.Resources.Display_n, i + 1);
                     }
                     else
                     {
-                        a.Header = string.Format(Properties.Resources.Display_n_name, i + 1, displayAdaptersList[i].sFriendlyName);
+                        displayItem.Header = string.Format(Properties.Resources.Display_n_name, i + 1, displayAdaptersList[i].sFriendlyName);
                     }
-                    a.Tag = displayAdaptersList[i];
+                    displayItem.Tag = displayAdaptersList[i];
 
-                    a.Click += RecordingAreaMenu_Item_Click;
-                    a.MouseEnter += RecordingAreaMenu_Item_MouseEnter;
-                    a.MouseLeave += RecordingAreaMenu_Item_MouseLeave;
+                    displayItem.Click += RecordingAreaMenu_Item_Click;
+                    displayItem.MouseEnter += RecordingAreaMenu_Item_MouseEnter;
+                    displayItem.MouseLeave += RecordingAreaMenu_Item_MouseLeave;
 
-                    miFullscreen.Items.Add(a);
+                    miFullscreen.Items.Add(displayItem);
 
                     // Add to all screens item
                     if (i > 0)
@@ -869,13 +869,13 @@ namespace FBRecorderUI
                         // "1 + 2 + 3" and matches the numbers on the per-display items above it.
                         // It has no Tag, which is what tells it apart from a single display in the
                         // shared handlers.
-                        s.Header += " + ";
+                        allDisplaysItem.Header += " + ";
                     }
-                    s.Header += (i + 1).ToString();
+                    allDisplaysItem.Header += (i + 1).ToString();
                 }
 
                 // Add item for all screens
-                miFullscreen.Items.Add(s);
+                miFullscreen.Items.Add(allDisplaysItem);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
