@@ -207,19 +207,19 @@ namespace FBRecorderUI
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
             string sVideoTitle = string.Format(Properties.Resources.Default_Video_Title, DateTime.Now.ToString("MMM d, yyyy HH_mm_ss"));
-            string tmpPath = Path.Combine(app.recorderSettings.SavePath, sVideoTitle + ".mp4");
+            string videoPath = Path.Combine(app.recorderSettings.SavePath, sVideoTitle + ".mp4");
             int i = 1;
             // excludePath is skipped even if that file does not exist yet, so a path already
             // reserved for another recording is not handed out twice. Suffixes start at " #1". For
             // example, if "Title.mp4" exists, the result is "Title #1.mp4".
-            while (tmpPath == excludePath || File.Exists(tmpPath))
+            while (videoPath == excludePath || File.Exists(videoPath))
             {
-                tmpPath = Path.Combine(app.recorderSettings.SavePath, string.Format("{0} #{1}.mp4", sVideoTitle, i));
+                videoPath = Path.Combine(app.recorderSettings.SavePath, string.Format("{0} #{1}.mp4", sVideoTitle, i));
                 ++i;
             }
 
-            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", tmpPath);
-            return tmpPath;
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", videoPath);
+            return videoPath;
         }
 
         string GetNextVideoTitle()

@@ -41,19 +41,19 @@ namespace FBRecorderUI
       //----------------------------------------------------------------------------------
       //Microphone
       //----------------------------------------------------------------------------------
-      List<TFBAudioDeviceDescriptionCore> aInputs = TFBRecorderCore.EnumerateAudioOutputs();
+      List<TFBAudioDeviceDescriptionCore> aEndpoints = TFBRecorderCore.EnumerateAudioOutputs();
 
       bool bRenderDevicesExist = false;
 
-      foreach (var Input in aInputs)
+      foreach (var Endpoint in aEndpoints)
       {
         // Only ASIO and MM devices become microphone items. Any other device type only marks that
         // the PC audio toggle may be enabled.
-        if (Input.FBAudioDeviceType == TFBAudioDeviceTypeCore.ASIODevice || Input.FBAudioDeviceType == TFBAudioDeviceTypeCore.MMDevice)
+        if (Endpoint.FBAudioDeviceType == TFBAudioDeviceTypeCore.ASIODevice || Endpoint.FBAudioDeviceType == TFBAudioDeviceTypeCore.MMDevice)
         {
           MenuItem mi = new MenuItem();
 
-          mi.Header = Input;
+          mi.Header = Endpoint;
           mi.IsCheckable = true;
           mi.Click += new RoutedEventHandler(SoundSourceMicMenuItem_Click);
 
