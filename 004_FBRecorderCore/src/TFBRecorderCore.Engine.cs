@@ -108,12 +108,12 @@ namespace FBRecorderCore
         /// The rectangle is in desktop coordinates. Returns the area's id, or -1 for an empty
         /// rectangle.
         /// </summary>
-        public int TestAndAddAreaToBeBlurrred(int i32Left, int i32Top, int i32Right, int i32Bottom)
+        public int TestAndAddAreaToBeBlurred(int i32Left, int i32Top, int i32Right, int i32Bottom)
         {
             return this.Recorder.AddBlurArea(i32Left, i32Top, i32Right, i32Bottom);
         }
 
-        public void UpdateAreaToBeBlurrred(int i32Id, int i32Left, int i32Top, int i32Right, int i32Bottom)
+        public void UpdateAreaToBeBlurred(int i32Id, int i32Left, int i32Top, int i32Right, int i32Bottom)
         {
             this.Recorder.UpdateBlurArea(i32Id, i32Left, i32Top, i32Right, i32Bottom);
         }

@@ -371,9 +371,9 @@ namespace FBRecorderUI
                 // The recorder takes corner coordinates (left, top, right, bottom), so width and
                 // height are added to x and y. For example, x=10, width=50 gives right=60.
                 if (item.id >= 0)
-                    pFBRecorder.UpdateAreaToBeBlurrred(item.id, (int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
+                    pFBRecorder.UpdateAreaToBeBlurred(item.id, (int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
                 else
-                    item.id = pFBRecorder.TestAndAddAreaToBeBlurrred((int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
+                    item.id = pFBRecorder.TestAndAddAreaToBeBlurred((int)item.rect.x, (int)item.rect.y, (int)(item.rect.x + item.rect.width), (int)(item.rect.y + item.rect.height));
             }
         }
 

@@ -156,7 +156,7 @@ namespace FBRecorder.Tests
             string sFirst = Path.Combine(sFolder, "b1.mp4");
             string sSecond = Path.Combine(sFolder, "b2.mp4");
             Assert.True(pFBRecorder.InitRecording(Settings(sFirst, 0, 0, 32, 32, 10)));
-            Assert.True(pFBRecorder.TestAndAddAreaToBeBlurrred(0, 0, 16, 16) >= 0);
+            Assert.True(pFBRecorder.TestAndAddAreaToBeBlurred(0, 0, 16, 16) >= 0);
             Assert.True(pFBRecorder.StartRecording());
             Thread.Sleep(300);
             pFBRecorder.StopRecording();
