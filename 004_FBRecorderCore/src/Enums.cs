@@ -4,24 +4,25 @@ namespace FBRecorderCore
 {
     /// <summary>
     /// The names used by the test bench, its preview window and the recorder are aliases of one
-    /// value each. There is no -1: the recorder stores -1 for "no background" itself.
+    /// value each. The recorder stores Blur, Mask and Image in its settings and reads them back
+    /// as 1, 5 and 3. There is no -1: the recorder stores -1 for "no background" itself.
     /// </summary>
     public enum TFBBackgroundTypesCore : int
     {
-        Picture = 0,
-        Image = 0,
-        FRBnn_BT_Image = 0,
-        TFBBackgroundTypesCore_Original = 0,
-        Color = 1,
-        TFBBackgroundTypesCore_BigDot = 1,
-        Blur = 2,
-        TFBBackgroundTypesCore_Dynamic = 2,
-        Video = 3,
-        TFBBackgroundTypesCore_Transient = 3,
-        Transparent = 4,
-        Mask = 4,
-        TFBBackgroundTypesCore_Mask = 4,
-        None = 5
+        Color = 0,
+        TFBBackgroundTypesCore_BigDot = 0,
+        Blur = 1,
+        TFBBackgroundTypesCore_Dynamic = 1,
+        Video = 2,
+        TFBBackgroundTypesCore_Transient = 2,
+        Picture = 3,
+        Image = 3,
+        FRBnn_BT_Image = 3,
+        TFBBackgroundTypesCore_Original = 3,
+        None = 4,
+        Transparent = 5,
+        Mask = 5,
+        TFBBackgroundTypesCore_Mask = 5
     }
 
     /// <summary>
